@@ -4,6 +4,8 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 using BeltaLin.Core;
+using Event = UnityEngine.Event;
+using EventType = UnityEngine.EventType;
 
 namespace BeltaLin
 {
