@@ -1,0 +1,39 @@
+namespace BeltaLin.Core
+{
+    // What the Sim raises for the world to resolve (FisterCombat.HandleEvent).
+    public enum EventType
+    {
+        ChargeReady,
+        PunchThrown,
+        GroundPunchHop,
+        RocketPunchLaunch,
+        DiveStart,
+        DiveImpact,
+        DiveObstacle,
+        AirKickStart,
+        AirKickStop,
+        AirKickWhiff,
+        RailingStart,
+        RailingMegaBoost,
+        RailingBounce,
+        RailingStop,
+        OverchargeWarning,
+        OverchargeExplode,
+        ParryStart,
+        ParryEndlag,
+        ParrySuccess,
+        GrabStart,
+        GrabMiss,
+        GrabCancel,
+        GrabThrow,
+        PiledriverImpact,
+        SlideStart,
+        SlideStop,
+        Flip,
+        Ragdoll,
+        RagdollImpact,
+        AirTech,
+        Recover,
+        SelfDamage,
+    }
+}
