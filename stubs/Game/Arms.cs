@@ -123,7 +123,7 @@ public class Punch : MonoBehaviour
 
     private static void SetKinematic(ItemIdentifier item, bool on)
     {
-        foreach (Rigidbody rb in item.GetComponentsInChildren<Rigidbody>()) { rb.isKinematic = on; rb.useGravity = !on; }
+        foreach (Rigidbody rb in item.GetComponentsInChildren<Rigidbody>(true)) { rb.isKinematic = on; rb.useGravity = !on; }
     }
 }
 

@@ -124,7 +124,8 @@ public class Enemy : MonoBehaviour
         knockBackCharge = Mathf.Max(knockBackCharge, 0.5f);
         if (nma != null) nma.enabled = false;
         Rigidbody.isKinematic = false;
-        Rigidbody.AddForce(force, ForceMode.Impulse);
+        // Enemies are heavy: the knockback impulse gives a tenth of its size as speed.
+        Rigidbody.AddForce(force / 10f, ForceMode.VelocityChange);
     }
 
     // A knocked-back enemy recovers once its charge has run out on the ground.

@@ -44,6 +44,9 @@ public class NewMovement : MonoSingleton<NewMovement>
         base.Awake();
         gameObject.tag = "Player";
         gameObject.layer = 2;
+        // The game's physics settings: the player's layers (2, and 15 while invincible) pass through
+        // the enemies' (10, 11); enemies reach him through their own attack checks.
+        foreach (int mine in new[] { 2, 15 }) { Physics.IgnoreLayerCollision(mine, 10); Physics.IgnoreLayerCollision(mine, 11); }
         rb = GetComponent<Rigidbody>() ?? gameObject.AddComponent<Rigidbody>();
         rb.useGravity = true;
         playerCollider = GetComponent<CapsuleCollider>();

@@ -201,7 +201,15 @@ namespace UnityEngine
         {
             if (ignore) ignoredPairs.Add(Pair(collider1, collider2)); else ignoredPairs.Remove(Pair(collider1, collider2));
         }
-        static bool Collides(Collider a, Collider b) => !ignoredPairs.Contains(Pair(a, b));
+        // The layer collision matrix is the game's own setting, so a reset of the world keeps it.
+        static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        {
+            var key = (Math.Min(layer1, layer2), Math.Max(layer1, layer2));
+            if (ignore) ignoredLayers.Add(key); else ignoredLayers.Remove(key);
+        }
+        static bool Collides(Collider a, Collider b) => !ignoredPairs.Contains(Pair(a, b))
+            && !ignoredLayers.Contains((Math.Min(a.go.layer, b.go.layer), Math.Max(a.go.layer, b.go.layer)));
 
         static IEnumerable<Collider> Candidates(int mask, Q q)
         {
