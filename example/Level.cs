@@ -32,8 +32,9 @@ namespace BeltaLin.Example
         public readonly List<Breakable> Breakables = new List<Breakable>();
         public readonly List<Glass> Panes = new List<Glass>();
         public readonly List<Projectile> Projectiles = new List<Projectile>();
-        // Settings the scenario changed, with their values from before; the next scene puts them back.
-        readonly Dictionary<ConfigEntryBase, object> changed = new Dictionary<ConfigEntryBase, object>();
+        // Settings the scenario changed, with their values from before; the next scene, of this level or
+        // of one started after it, puts them back.
+        static readonly Dictionary<ConfigEntryBase, object> changed = new Dictionary<ConfigEntryBase, object>();
         readonly Dictionary<EnemyIdentifier, float> seenHealth = new Dictionary<EnemyIdentifier, float>();
         int seenHp = -1, seenErrors;
 
@@ -115,10 +116,10 @@ namespace BeltaLin.Example
                 case "shoot":
                 {
                     EnemyIdentifier e = Enemies[int.Parse(a[1])];
-                    Vector3 dir = (Player.transform.position - e.transform.position).normalized;
+                    Vector3 from = FisterWorld.CentreUnity(e), dir = (Player.transform.position - from).normalized;
                     var go = new GameObject("Shot#" + Projectiles.Count);
                     // It starts just outside the shooter's body, facing the player.
-                    go.transform.SetPositionAndRotation(e.transform.position + dir * (e.bigEnemy ? 2f : 1.5f), Quaternion.LookRotation(dir));
+                    go.transform.SetPositionAndRotation(from + dir * (e.bigEnemy ? 2f : 1.5f), Quaternion.LookRotation(dir));
                     var c = go.AddComponent<SphereCollider>();
                     c.radius = 0.25f;
                     c.isTrigger = true;
@@ -214,9 +215,11 @@ namespace BeltaLin.Example
             var type = (EnemyType)Enum.Parse(typeof(EnemyType), a[1], true);
             bool heavy = a.Contains("heavy"), flying = a.Contains("flying");
             var go = new GameObject(type + "#" + Enemies.Count) { layer = 10 };
-            go.transform.position = V(a, 2);
             var col = go.AddComponent<CapsuleCollider>();
             if (heavy) { col.radius = 1f; col.height = 4f; }
+            // The game's walkers stand on their transform (the plug-in measures their ground from it); a drone's is its middle.
+            if (type != EnemyType.Drone) col.center = Vector3.up * (col.height / 2f);
+            go.transform.position = V(a, 2) - col.center;
             go.AddComponent<Rigidbody>().useGravity = !flying;
             var eid = go.AddComponent<EnemyIdentifier>();
             eid.enemyType = type;
@@ -307,7 +310,7 @@ namespace BeltaLin.Example
                 + $" mode {(FisterMode.Active ? "on" : "off")} charge {FisterController.Instance.player.sim.Charge():F2}");
             foreach (EnemyIdentifier e in Enemies)
                 Print(e == null ? "status: (destroyed)"
-                    : $"status: {N(e)} {e.enemyType} pos {e.transform.position} health {FisterWorld.Health(e):F2} {State(e)}");
+                    : $"status: {N(e)} {e.enemyType} pos {FisterWorld.CentreUnity(e)} health {FisterWorld.Health(e):F2} {State(e)}");
             foreach (var i in Items) Print($"status: {i.name} pos {i.transform.position} {(i.pickedUp ? "held" : "free")}");
             foreach (var z in Zones) Print($"status: {z.name} holds {(z.placedItem != null ? z.placedItem.name : "nothing")}");
             foreach (var b in Breakables) Print($"status: {b.name} {(b.broken ? "broken" : "whole")}");
