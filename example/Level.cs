@@ -10,7 +10,6 @@ using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using HarmonyLib;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
@@ -22,7 +21,6 @@ namespace BeltaLin.Example
     {
         // The plug-in's taps are per process, so they print to the level started last.
         static Level current;
-        static string configDir;
         readonly TextWriter output;
         public readonly List<string> Lines = new List<string>();
         public NewMovement Player { get; private set; }
@@ -51,26 +49,21 @@ namespace BeltaLin.Example
 
         static void Load()
         {
-            if (configDir == null)
-            {
-                // A fresh settings folder per process, so a scenario's `set` never outlives it.
-                configDir = Directory.CreateTempSubdirectory("beltalin-config-").FullName;
-                AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(configDir, true);
-                // The loader already writes each log line to the console.
-                ManualLogSource.LogEvent += (level, _, text) => current?.Print("log " + level + ": " + text, false);
-                FisterCombat.ObserveEvents(e => Say("event: " + e));
-                FisterWorld.ObserveLaunches((e, v) => Say("launch: " + N(e) + " vel " + v));
-                FisterWorld.ObserveKills(e => Say("kill: " + N(e)));
-                FisterWorld.ObserveContacts((e, dmg, s, crit) => Say($"contact: {N(e)} damage {dmg:F2} strength {s:F2}" + (crit ? " critical" : "")));
-                FisterWorld.ObserveImpacts((e, dmg, why) => Say($"impact: {N(e)} damage {dmg:F2} {why}"));
-                FisterWorld.ObserveBowls((a, b, speed) => Say($"bowl: {N(a)} hits {N(b)} speed {speed:F1}"));
-                FisterWorld.ObserveLimp((e, what) => Say("limp: " + N(e) + " " + what));
-                FisterCombat.ObserveThrows((e, v) => Say("throw: " + N(e) + " vel " + v));
-                FisterAudio.ObservePlays((name, volume) => Say($"sound: {name} {volume:F2}"));
-                ParryReturn.Observe((p, e, source) => Say("return: " + p.name + " -> " + N(e) + " (" + source + ")"));
-            }
-            // The engine was reset under a loaded plug-in: its patches go before it is loaded again.
-            else new Harmony(FisterPlugin.Guid).UnpatchAll(FisterPlugin.Guid);
+            // A fresh settings folder per process, so a scenario's `set` never outlives it.
+            string configDir = Directory.CreateTempSubdirectory("beltalin-config-").FullName;
+            AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(configDir, true);
+            // The loader already writes each log line to the console.
+            ManualLogSource.LogEvent += (level, _, text) => current?.Print("log " + level + ": " + text, false);
+            FisterCombat.ObserveEvents(e => Say("event: " + e));
+            FisterWorld.ObserveLaunches((e, v) => Say("launch: " + N(e) + " vel " + v));
+            FisterWorld.ObserveKills(e => Say("kill: " + N(e)));
+            FisterWorld.ObserveContacts((e, dmg, s, crit) => Say($"contact: {N(e)} damage {dmg:F2} strength {s:F2}" + (crit ? " critical" : "")));
+            FisterWorld.ObserveImpacts((e, dmg, why) => Say($"impact: {N(e)} damage {dmg:F2} {why}"));
+            FisterWorld.ObserveBowls((a, b, speed) => Say($"bowl: {N(a)} hits {N(b)} speed {speed:F1}"));
+            FisterWorld.ObserveLimp((e, what) => Say("limp: " + N(e) + " " + what));
+            FisterCombat.ObserveThrows((e, v) => Say("throw: " + N(e) + " vel " + v));
+            FisterAudio.ObservePlays((name, volume) => Say($"sound: {name} {volume:F2}"));
+            ParryReturn.Observe((p, e, source) => Say("return: " + p.name + " -> " + N(e) + " (" + source + ")"));
             Paths.ConfigPath = configDir;
             var loader = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(loader);

@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum HomingType { None, Loose }
+public enum HomingType { None }
 
 public class Projectile : MonoBehaviour
 {

@@ -41,19 +41,17 @@ public class PrefsManager : MonoSingleton<PrefsManager>
 public class TimeController : MonoSingleton<TimeController>
 {
     public int hitStops, parryFlashes;
-    public float lastHitStop, lastHitStopTime = -1f, lastParryFlashTime = -1f;
+    public float lastHitStop;
 
     public void HitStop(float length)
     {
         hitStops++;
         lastHitStop = length;
-        lastHitStopTime = Time.time;
     }
 
     public void ParryFlash()
     {
         parryFlashes++;
-        lastParryFlashTime = Time.time;
     }
 }
 

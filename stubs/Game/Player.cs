@@ -192,7 +192,6 @@ public class CameraController : MonoSingleton<CameraController>
     // rotationX is the pitch (up positive), rotationY the yaw, both in degrees.
     public float rotationX, rotationY, defaultFov = 90f;
     public Quaternion gravityRotation = Quaternion.identity;
-    public float cameraShaking;
     public int shakes;
 
     protected override void Awake()
@@ -219,7 +218,6 @@ public class CameraController : MonoSingleton<CameraController>
 
     public void CameraShake(float shakeAmount)
     {
-        cameraShaking = shakeAmount;
         shakes++;
     }
 }

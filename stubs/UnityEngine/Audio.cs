@@ -28,7 +28,7 @@ namespace UnityEngine
 
     public class AudioSource : Behaviour
     {
-        // Every Play and PlayOneShot, in order, for a host to read; cleared by EngineLoop.Reset.
+        // Every Play and PlayOneShot, in order, for a host to read.
         public static readonly List<(AudioSource source, AudioClip clip, float volume, float pitch, float time)> played = new List<(AudioSource, AudioClip, float, float, float)>();
         double playingUntil = double.NegativeInfinity;
         public AudioClip clip { get; set; }
@@ -36,7 +36,6 @@ namespace UnityEngine
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
-        public bool mute { get; set; }
         public float spatialBlend { get; set; }
         public AudioMixerGroup outputAudioMixerGroup { get; set; }
         // Sound runs on the real clock, so the game's time scale does not stretch it; a higher pitch shortens it.

@@ -1,4 +1,4 @@
-// Stand-in for the Unity Input System: devices whose controls a host presses by path (InputControls), Keyboard, Mouse, InputAction with bindings and 2DVector composites, InputActionMap.
+// Stand-in for the Unity Input System: devices whose controls a host presses by path (InputControls), Keyboard, InputAction with bindings and 2DVector composites, InputActionMap.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -19,7 +19,6 @@ namespace UnityEngine.InputSystem
         internal static bool IsHeld(string path) => held.Contains(Norm(path));
         internal static bool WentDown(string path) => down.Contains(Norm(path));
         internal static void EndFrame() => down.Clear();
-        internal static void ResetAll() { held.Clear(); EndFrame(); }
     }
 
     public enum Key
@@ -27,10 +26,8 @@ namespace UnityEngine.InputSystem
         None, Space, Enter, Tab, Backquote, Quote, Semicolon, Comma, Period, Slash, Backslash, LeftBracket, RightBracket, Minus, Equals,
         A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         Digit1, Digit2, Digit3, Digit4, Digit5, Digit6, Digit7, Digit8, Digit9, Digit0,
-        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, LeftMeta, RightMeta, ContextMenu, Escape,
+        LeftShift, RightShift, LeftAlt, RightAlt, LeftCtrl, RightCtrl, Escape,
         LeftArrow, RightArrow, UpArrow, DownArrow, Backspace, PageDown, PageUp, Home, End, Insert, Delete,
-        CapsLock, NumLock, PrintScreen, ScrollLock, Pause, NumpadEnter, NumpadDivide, NumpadMultiply, NumpadPlus, NumpadMinus,
-        NumpadPeriod, NumpadEquals, Numpad0, Numpad1, Numpad2, Numpad3, Numpad4, Numpad5, Numpad6, Numpad7, Numpad8, Numpad9,
         F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12
     }
 
@@ -50,14 +47,7 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public class Mouse : InputDevice
-    {
-        public static Mouse current { get; } = new Mouse();
-        public ButtonControl leftButton => new ButtonControl("<Mouse>/leftButton");
-        public ButtonControl rightButton => new ButtonControl("<Mouse>/rightButton");
-    }
-
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
 
     public struct InputBinding
     {
@@ -149,14 +139,12 @@ namespace UnityEngine.InputSystem
         public string name { get; }
         public InputActionMap(string name = null) { this.name = name; }
         public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(list.ToArray());
-        public bool enabled => list.Any(a => a.enabled);
         public InputAction AddAction(string name, InputActionType type = InputActionType.Value, string binding = null, string interactions = null, string processors = null, string groups = null, string expectedControlLayout = null)
         {
             var a = new InputAction(name, type, binding);
             list.Add(a);
             return a;
         }
-        public void Enable() { foreach (var a in list) a.Enable(); }
         public void Disable() { foreach (var a in list) a.Disable(); }
         public void Dispose() => Disable();
     }
@@ -168,7 +156,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         public string path { get; }
         internal ButtonControl(string path) { this.path = path; }
-        public bool isPressed => InputControls.IsHeld(path);
         public bool wasPressedThisFrame => InputControls.WentDown(path);
     }
     public class KeyControl : ButtonControl { internal KeyControl(string path) : base(path) { } }

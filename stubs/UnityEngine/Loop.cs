@@ -93,27 +93,6 @@ namespace UnityEngine
             InputControls.EndFrame();
             Time.frameCount++;
         }
-
-        public static void Run(float seconds)
-        {
-            for (int i = 0, n = Mathf.RoundToInt(seconds * 60f); i < n; i++) Frame();
-        }
-
-        public static void Reset()
-        {
-            foreach (var go in Object.registry.OfType<GameObject>().Where(g => g.transform.parentT == null).ToArray()) Object.DestroyImmediate(go);
-            foreach (var o in Object.registry.ToArray()) o.MarkDestroyed();
-            Object.pendingDestroy.Clear();
-            behaviours.Clear(); Errors.Clear();
-            Time.now = Time.fixedNow = Time.unscaledNow = 0; Time.frameDt = Time.unscaledDt = 0f;
-            Time.timeScale = 1f; Time.fixedDeltaTime = 0.02f; Time.frameCount = 0;
-            Physics.ResetWorld();
-            SceneManager.ResetScenes();
-            InputControls.ResetAll();
-            Screen.SetResolution(1920, 1080, true);
-            GUI.drawn.Clear(); AudioSource.played.Clear();
-            Random.InitState(0);
-        }
     }
 
     public static class Time
@@ -125,7 +104,6 @@ namespace UnityEngine
         public static float time => (float)(inFixed ? fixedNow : now);
         public static double timeAsDouble => inFixed ? fixedNow : now;
         public static float deltaTime => inFixed ? fixedDeltaTime : frameDt;
-        public static float fixedTime => (float)fixedNow;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static float unscaledTime => (float)unscaledNow;
@@ -135,16 +113,12 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; private set; } = 1920;
-        public static int height { get; private set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
-        public static void SetResolution(int w, int h, bool fullscreen) { width = w; height = h; fullScreen = fullscreen; }
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
         public static void LogException(Exception e) => Console.Error.WriteLine(e);
     }

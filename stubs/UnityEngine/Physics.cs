@@ -8,8 +8,8 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum RigidbodyInterpolation { None, Interpolate }
+    public enum CollisionDetectionMode { Discrete, ContinuousDynamic = 2 }
 
     public struct RaycastHit
     {
@@ -17,8 +17,6 @@ namespace UnityEngine
         public float distance;
         internal Collider col;
         public Collider collider => col;
-        public Transform transform => col?.transform;
-        public Rigidbody rigidbody => col?.attachedRigidbody;
     }
 
     public struct ContactPoint
@@ -31,9 +29,6 @@ namespace UnityEngine
         internal Collider other;
         internal ContactPoint[] points = new ContactPoint[0];
         public Collider collider => other;
-        public GameObject gameObject => other?.go;
-        public Transform transform => other?.transform;
-        public Rigidbody rigidbody => other?.attachedRigidbody;
         public int contactCount => points.Length;
         public ContactPoint GetContact(int index) => points[index];
     }
@@ -188,13 +183,6 @@ namespace UnityEngine
         public static bool queriesHitTriggers { get; set; } = true;
         static readonly HashSet<(int, int)> ignoredPairs = new HashSet<(int, int)>();
         static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>(), inside = new HashSet<(Collider, Collider)>();
-
-        internal static void ResetWorld()
-        {
-            gravity = new Vector3(0f, -9.81f, 0f); queriesHitTriggers = true;
-            ignoredPairs.Clear(); touching.Clear(); inside.Clear();
-            Collider.all.Clear(); Rigidbody.all.Clear();
-        }
 
         static (int, int) Pair(Collider a, Collider b) => a.GetInstanceID() < b.GetInstanceID() ? (a.GetInstanceID(), b.GetInstanceID()) : (b.GetInstanceID(), a.GetInstanceID());
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)

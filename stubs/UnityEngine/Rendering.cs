@@ -7,9 +7,9 @@ using UnityEngine.Rendering;
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 = 4 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Point, Bilinear }
     public enum TextureWrapMode { Repeat, Clamp }
-    public enum LineTextureMode { Stretch, Tile }
+    public enum LineTextureMode { Stretch }
 
     public class Camera : Behaviour
     {
@@ -22,7 +22,6 @@ namespace UnityEngine
             all.FirstOrDefault(c => c.isActiveAndEnabled && c.CompareTag("MainCamera")) ?? all.FirstOrDefault(c => c.isActiveAndEnabled);
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         float? aspectSet;
         public float aspect { get => aspectSet ?? (float)Screen.width / Screen.height; set => aspectSet = value; }
         Matrix4x4? view;
@@ -36,7 +35,6 @@ namespace UnityEngine
         readonly List<(CameraEvent evt, CommandBuffer buffer)> buffers = new List<(CameraEvent, CommandBuffer)>();
         public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer) => buffers.Add((evt, buffer));
         public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer) => buffers.Remove((evt, buffer));
-        public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => buffers.Where(b => b.evt == evt).Select(b => b.buffer).ToArray();
     }
 
     public sealed class Shader : Object
@@ -60,7 +58,6 @@ namespace UnityEngine
         public void SetColor(string n, Color c) => props[n] = c;
         public Color GetColor(string n) => Get(n, Color.white);
         public void SetFloat(string n, float f) => props[n] = f;
-        public float GetFloat(string n) => Get(n, 0f);
         public void SetInt(string n, int i) => props[n] = (float)i;
         public void SetTexture(string n, Texture t) => props[n] = t;
         public Texture GetTexture(string n) => Get<Texture>(n, null);
@@ -98,7 +95,6 @@ namespace UnityEngine
             if (colors.Length != pixels.Length) throw new ArgumentException("Array size must be at least width*height");
             Array.Copy(colors, pixels, pixels.Length);
         }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         public void Apply() { }
     }
 
@@ -123,7 +119,6 @@ namespace UnityEngine
         public int[] triangles { get; set; } = new int[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Color[] colors { get; set; } = new Color[0];
-        public Vector3[] normals { get; set; } = new Vector3[0];
         public Bounds bounds { get; set; }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
@@ -134,18 +129,6 @@ namespace UnityEngine
             var b = new Bounds(verts.Length > 0 ? verts[0] : Vector3.zero, Vector3.zero);
             foreach (var v in verts) b.Encapsulate(v);
             bounds = b;
-        }
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[verts.Length];
-            var t = triangles;
-            for (int i = 0; i + 2 < t.Length; i += 3)
-            {
-                var f = Vector3.Cross(verts[t[i + 1]] - verts[t[i]], verts[t[i + 2]] - verts[t[i]]);
-                n[t[i]] += f; n[t[i + 1]] += f; n[t[i + 2]] += f;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            normals = n;
         }
     }
 
@@ -165,26 +148,9 @@ namespace UnityEngine
             get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
             set { var m = sharedMaterials.Length > 0 ? (Material[])sharedMaterials.Clone() : new Material[1]; m[0] = value; sharedMaterials = m; }
         }
-        internal virtual Mesh DrawnMesh => GetComponent<MeshFilter>()?.sharedMesh;
-        public Bounds bounds
-        {
-            get
-            {
-                var mesh = DrawnMesh;
-                var m = transform.localToWorldMatrix;
-                var lb = mesh != null ? mesh.bounds : default;
-                var e = default(Vector3);
-                for (int i = 0; i < 3; i++) e[i] = Math.Abs(m[i, 0]) * lb.extents.x + Math.Abs(m[i, 1]) * lb.extents.y + Math.Abs(m[i, 2]) * lb.extents.z;
-                return new Bounds(m.MultiplyPoint3x4(lb.center), e * 2f);
-            }
-        }
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-        internal override Mesh DrawnMesh => sharedMesh;
-    }
+    public class SkinnedMeshRenderer : Renderer { }
     public class ParticleSystemRenderer : Renderer
     {
         public float maxParticleSize { get; set; } = 0.5f;
@@ -194,7 +160,6 @@ namespace UnityEngine
         Vector3[] points = new Vector3[2];
         public int positionCount { get => points.Length; set => Array.Resize(ref points, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
@@ -206,22 +171,17 @@ namespace UnityEngine
 
 namespace UnityEngine.AI
 {
-    // Keeps its orders; the stand-in has no navigation mesh to walk.
-    public class NavMeshAgent : Behaviour
-    {
-        public Vector3 destination { get; set; }
-        public float speed { get; set; } = 3.5f;
-        public bool SetDestination(Vector3 target) { destination = target; return true; }
-    }
+    // The stand-in has no navigation mesh to walk: the agent is only switched on and off.
+    public class NavMeshAgent : Behaviour { }
 }
 
 namespace UnityEngine.Rendering
 {
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CullMode { Off, Front, Back }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum CameraEvent { BeforeForwardOpaque = 10, AfterForwardOpaque, BeforeImageEffectsOpaque, AfterImageEffectsOpaque, BeforeSkybox, AfterSkybox, BeforeForwardAlpha, AfterForwardAlpha }
+    public enum BlendMode { Zero, One, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CullMode { Off, Back = 2 }
+    public enum CompareFunction { Disabled, LessEqual = 4 }
+    public enum ShadowCastingMode { Off, On }
+    public enum CameraEvent { AfterForwardAlpha = 17 }
 
     // Records the draws it is given; a host can read them from draws.
     public class CommandBuffer

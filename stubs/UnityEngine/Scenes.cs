@@ -4,13 +4,12 @@ using System.Linq;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 }
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene
     {
@@ -18,10 +17,6 @@ namespace UnityEngine.SceneManagement
         public int handle { get; }
         public string name => SceneManager.names.TryGetValue(handle, out var n) ? n : null;
         public bool IsValid() => handle != 0;
-        public bool isLoaded => IsValid();
-        public GameObject[] GetRootGameObjects() { int h = handle; return Object.registry.OfType<GameObject>().Where(g => !g.destroyed && g.transform.parentT == null && g.sceneHandle == h).ToArray(); }
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public override bool Equals(object o) => o is Scene s && s.handle == handle;
         public override int GetHashCode() => handle;
     }
@@ -43,10 +38,6 @@ namespace UnityEngine.SceneManagement
             active = ++last;
             names[active] = sceneName;
             sceneLoaded?.Invoke(GetActiveScene(), LoadSceneMode.Single);
-        }
-        internal static void ResetScenes()
-        {
-            names.Remove(active); active = ++last; names[active] = "";
         }
     }
 }
