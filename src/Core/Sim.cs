@@ -616,7 +616,8 @@ namespace BeltaLin.Core
 
         private void TickLimp()
         {
-            if (!env.dead) limpTimer -= DT;
+            // A dead John is held limp by EnterRagdoll(DeadLimp) every tick, so the timer never runs out.
+            limpTimer -= DT;
             if (FloorHit() && !floorPrev && vel.z < -SurfaceTouchMinSpeed) LimpTouch(new Vec3(0f, 0f, 1f), -vel.z);
             if (state == State.Limp && WallHit() && !wallPrev) LimpTouch(env.contactNormal, -vel.Dot(env.contactNormal));
             if (state != State.Limp) return;
@@ -627,7 +628,7 @@ namespace BeltaLin.Core
             }
             else Fall();
             BlockWalls();
-            if (limpTimer > 0f || env.dead) return;
+            if (limpTimer > 0f) return;
             if (grounded && FMath.Hypot(vel.x, vel.y) < RecoverMaxSpeed)
             {
                 state = State.Move;

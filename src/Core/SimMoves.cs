@@ -273,8 +273,9 @@ namespace BeltaLin.Core
         #region Railing
         private void StartRailing(float yaw, float chargeTime)
         {
+            float progress = RailingTuningProgress(chargeTime);
             dashDir = FMath.YawForward(yaw);
-            dashSpeed = FMath.Lerp(RailingMinSpeed, RailingMaxSpeed, RailingTuningProgress(chargeTime));
+            dashSpeed = FMath.Lerp(RailingMinSpeed, RailingMaxSpeed, progress);
             dashLaunchChargeTime = chargeTime;
             dashTravelled = 0f;
             mega = false;
@@ -283,7 +284,7 @@ namespace BeltaLin.Core
             Event e = Raise(EventType.RailingStart);
             e.direction = dashDir.Copy();
             e.value = dashSpeed;
-            e.strength = RailingTuningProgress(chargeTime);
+            e.strength = progress;
         }
 
         private void TickRailing(bool fistPressed)
