@@ -73,7 +73,8 @@ namespace BeltaLin.Tests
         [InlineData(61, 0f, true, false, "AirKickStart", true)]
         [InlineData(59, 0f, true, false, "PunchThrown:0", false)]
         [InlineData(61, -1.2f, true, false, "AirKickStart", true)]         // the floor is out of reach: no hop
-        [InlineData(421, 0f, true, false, "PunchThrown:2", true)]          // 7 s in the air is the critical fist, not a kick
+        [InlineData(421, 0f, true, false, "PunchThrown:2*", true)]         // 7 s in the air is the critical fist, not a kick
+        [InlineData(421, 0.6f, false, false, "PunchThrown:3^*", true)]     // 7 s looking up is the critical rocket punch
         [InlineData(415, 0f, false, false, "PunchThrown:0", false)]
         [InlineData(61, 0f, false, true, "RailingStart", true)]
         [InlineData(50, 0f, false, true, "PunchThrown:0", false)]
@@ -83,7 +84,7 @@ namespace BeltaLin.Tests
             input.railingChargeIntent = railing;
             List<Event> ev = ChargeAndRelease(ticks, pitch);
             Assert.Equal(expected, string.Join(",", ev.Where(e => e.type != EventType.SlideStop)
-                .Select(e => e.type + (e.type == EventType.PunchThrown ? ":" + e.kind + (e.flag ? "^" : "") : ""))));
+                .Select(e => e.type + (e.type == EventType.PunchThrown ? ":" + e.kind + (e.flag ? "^" : "") + (e.critical ? "*" : "") : ""))));
             Run(7);
             Assert.Equal(invulnerable, sim.IsInvulnerable());
         }
@@ -239,12 +240,14 @@ namespace BeltaLin.Tests
             Assert.Equal(1, Count(sim.Events(), EventType.Ragdoll));
 
             Airborne();
+            // The cast's contact ahead stands from the tick before the landing: the floor itself bounces him.
+            env.contact = true;
             env.contactNormal = new Vec3(0f, 0f, 1f);
             foreach (float fall in new[] { 15.9f, 20f })
             {
-                env.contact = false;
+                env.groundSupport = false;
                 Run(1);
-                env.contact = true;
+                env.groundSupport = true;
                 sim.SetVelocity(new Vec3(0f, 0f, -fall));
                 List<Event> ev = Run(1);
                 Event impact = ev.SingleOrDefault(e => e.type == EventType.RagdollImpact);
@@ -276,8 +279,11 @@ namespace BeltaLin.Tests
             Airborne();
             sim.whiffKnockdowns = setting;
             Assert.Equal(1, Count(ChargeAndRelease(40, -1.5f), EventType.DiveStart));
+            // The cast's contact ahead is not the floor yet: he lands only on the floor itself.
             env.contact = true;
             env.contactNormal = new Vec3(0f, 0f, 1f);
+            Assert.Equal(0, Count(Run(1), EventType.DiveImpact));
+            env.groundSupport = true;
             Assert.Equal(1, Count(Run(1), EventType.DiveImpact));
             sim.Events().Clear();
             sim.ResolveDiveImpact(hitAnyone);
@@ -365,6 +371,13 @@ namespace BeltaLin.Tests
             input.charging = true;
             Event pile = Run(1).Single(e => e.type == EventType.GrabThrow);
             Assert.True(pile.flag && sim.IsPiledriving() && sim.IsInvulnerable());
+            // Up, then down: the floor ahead does not end the slam, the floor itself does.
+            Airborne();
+            env.contact = true;
+            env.contactNormal = new Vec3(0f, 0f, 1f);
+            Assert.Equal(0, Count(Run(120), EventType.PiledriverImpact));
+            env.groundSupport = true;
+            Assert.Equal(1, Count(Run(1), EventType.PiledriverImpact));
         }
     }
 }

@@ -379,8 +379,9 @@ namespace BeltaLin.Core
             chargeTime = 0f;
         }
 
-        // What a release becomes, first match wins: railing, critical dash, rocket uppercut, a punch
-        // into the floor (hop), dive, air kick, and otherwise a plain punch.
+        // What a release becomes, first match wins: railing, critical dash (level or down), rocket
+        // uppercut (critical after the 7 s charge), a punch into the floor (hop), dive, air kick, and
+        // otherwise a plain punch.
         private void Release(Input input)
         {
             float t = chargeTime;
@@ -390,8 +391,8 @@ namespace BeltaLin.Core
             EndCharge();
             Vec3 aim = FMath.AimDirection(input.yaw, input.pitch);
             if (railing && t >= ChargeFullTime) { StartRailing(input.yaw, t); return; }
-            if (t >= CriticalTime) { StartCriticalDash(input.yaw); return; }
-            if (charge >= RocketMinCharge && input.pitch > UppercutPitch) { StartRocket(charge, aim); return; }
+            if (t >= CriticalTime && input.pitch <= UppercutPitch) { StartCriticalDash(input.yaw); return; }
+            if (charge >= RocketMinCharge && input.pitch > UppercutPitch) { StartRocket(charge, aim, t >= CriticalTime); return; }
             float floorDistance = FloorDistanceAlong(aim);
             if (aim.z < FloorPunchAimZ && floorDistance <= PunchReach)
             {
@@ -618,7 +619,9 @@ namespace BeltaLin.Core
         {
             // A dead John is held limp by EnterRagdoll(DeadLimp) every tick, so the timer never runs out.
             limpTimer -= DT;
-            if (FloorHit() && !floorPrev && vel.z < -SurfaceTouchMinSpeed) LimpTouch(new Vec3(0f, 0f, 1f), -vel.z);
+            // The bounce waits for the floor itself, not the cast's early contact, so it starts on the floor;
+            // it turns the fall upward, so a landing bounces once.
+            if (env.groundSupport && vel.z < -SurfaceTouchMinSpeed) LimpTouch(new Vec3(0f, 0f, 1f), -vel.z);
             if (state == State.Limp && WallHit() && !wallPrev) LimpTouch(env.contactNormal, -vel.Dot(env.contactNormal));
             if (state != State.Limp) return;
             if (grounded)

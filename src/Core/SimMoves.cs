@@ -114,7 +114,7 @@ namespace BeltaLin.Core
         }
 
         #region Rocket punch and dive
-        private void StartRocket(float charge, Vec3 aim)
+        private void StartRocket(float charge, Vec3 aim, bool critical)
         {
             rocketCharge = charge;
             rocketDir = aim.Copy();
@@ -122,7 +122,7 @@ namespace BeltaLin.Core
             state = State.RocketWindup;
             stateTimer = RocketWindupTime;
             vel = new Vec3(vel.x * 0.5f, vel.y * 0.5f, Math.Max(0f, vel.z));
-            Punch(Event.PUNCH_ROCKET, charge, aim, true);
+            Punch(Event.PUNCH_ROCKET, charge, aim, true).critical = critical;
         }
 
         private void TickRocketWindup()
@@ -173,7 +173,8 @@ namespace BeltaLin.Core
                 vel = env.contactNormal.Mul(4f);
                 return;
             }
-            if (!FloorHit()) return;
+            // Landed only on the floor itself: the cast's early contact would stop him above it.
+            if (!env.groundSupport) return;
             Event hit = Raise(EventType.DiveImpact);
             hit.position = FloorSpot();
             hit.value = diveCharge;
@@ -425,7 +426,8 @@ namespace BeltaLin.Core
                 return;
             }
             vel = new Vec3(0f, 0f, -PiledriverSlamSpeed);
-            if (!FloorHit()) return;
+            // Landed only on the floor itself: the cast's early contact would stop him above it.
+            if (!env.groundSupport) return;
             Event e = Raise(EventType.PiledriverImpact);
             e.position = FloorSpot();
             e.value = FMath.Clamp01((pileStartZ - BodyCentreHeight - e.position.z) / PiledriverFullDrop);
