@@ -173,6 +173,7 @@ namespace BeltaLin
 
             Vec3 velocity = sim.Velocity();
             float speed = velocity.Length();
+            bool castMissed = true;
             if (speed > 0.5f)
             {
                 Vector3 dir = Units.DirToUnity(velocity);
@@ -186,6 +187,7 @@ namespace BeltaLin
                 RaycastHit wall;
                 if (Physics.CapsuleCast(top, bottom, radius * 0.95f, dirNormal, out wall, distance, mask, QueryTriggerInteraction.Ignore))
                 {
+                    castMissed = false;
                     bool steep = Mathf.Abs(wall.normal.y) < 0.7f;
                     bool grounded = env.groundSupport || sim.IsGrounded();
                     // A walkable surface ahead does not block a grounded body whose rise over run
@@ -217,7 +219,7 @@ namespace BeltaLin
 
             // If the cast missed, a wall from the physics contacts still blocks when the sim
             // velocity heads into it.
-            if (!env.contact && blockedNormal != null && speed > 0.5f && velocity.Dot(blockedNormal) < 0f)
+            if (castMissed && blockedNormal != null && speed > 0.5f && velocity.Dot(blockedNormal) < 0f)
             {
                 env.contact = true;
                 env.contactNormal = blockedNormal.Copy();

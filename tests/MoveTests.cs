@@ -22,6 +22,10 @@ namespace BeltaLin.Tests
             Assert.Equal(13f * Units.S, l.Player.rb.velocity.x, 1);
             l.Run("release w\nwait 0.3");
             Assert.Equal(0f, new Vector2(l.Player.rb.velocity.x, l.Player.rb.velocity.z).magnitude, 2);
+            // A step ahead is climbed at the same speed.
+            l = Play(Floor + "box 0 0.25 6 4 0.5 4\nplayer 0 1.5 0\nwait 0.2\npress w\nwait 0.5");
+            Assert.Equal(2f, l.Player.transform.position.y, 1);
+            Assert.True(l.Player.transform.position.z > 6.2f);
         }
 
         [Fact]

@@ -8,7 +8,8 @@ using Xunit;
 
 namespace BeltaLin.Tests
 {
-    // The settings' migration and ranges (FisterConfig) and the WAV reader behind every sound (FisterAudio).
+    // The settings' migration and ranges (FisterConfig), the WAV reader behind every sound (FisterAudio) and
+    // the body file's checks (BodyRenderer).
     public class SettingsAndAssetsTests
     {
         static string TempCfg() { return Path.Combine(Path.GetTempPath(), "beltalin-test-" + Guid.NewGuid().ToString("N") + ".cfg"); }
@@ -136,6 +137,34 @@ Key = 7
             {
                 foreach (string n in names) File.Delete(Path.Combine(dir, n + ".wav"));
             }
+        }
+
+        [Fact]
+        public void ABodyFileThatFailsItsChecksFallsBackToV1AndLeavesNoBodyBehind()
+        {
+            Level level = Level.Start(TextWriter.Null);
+            FisterController c = FisterController.Instance;
+            string path = Path.Combine(Assets.Dir, "body.txt"), good = File.ReadAllText(path);
+            bool Left() => Resources.FindObjectsOfTypeAll<GameObject>().Any(g => g.name == "BeltaLinBody" || g.name == "legL");
+            try
+            {
+                // The last part line one field short; the body made before is dropped so a new one is read.
+                File.WriteAllText(path, good.TrimEnd().Substring(0, good.TrimEnd().LastIndexOf(' ')));
+                foreach (GameObject g in Resources.FindObjectsOfTypeAll<GameObject>().Where(g => g.name == "BeltaLinBody")) UnityEngine.Object.Destroy(g);
+                c.body = null;
+                level.Run("scene Level\nbox 0 -0.5 0 400 1 400\nplayer 0 1.5 0\nwait 0.1");
+                Assert.False(FisterMode.Active);
+                Assert.False(Left());
+                level.Run("tap toggle\nwait 0.1");
+                Assert.False(FisterMode.Active);
+                Assert.False(Left());
+            }
+            finally
+            {
+                File.WriteAllText(path, good);
+                level.Run("tap toggle\nwait 0.1");
+            }
+            Assert.True(FisterMode.Active && Left());
         }
     }
 }

@@ -48,28 +48,37 @@ namespace BeltaLin.Body
             Object.DontDestroyOnLoad(root);
             string path = Path.Combine(Assets.Dir, "body.txt");
             string tex = null;
-            foreach (string line in File.ReadAllLines(path))
+            // A file that fails a check takes the root, with the parts read so far, away again.
+            try
             {
-                string[] w = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-                if (w.Length == 0 || w[0].StartsWith("#")) continue;
-                if (w[0] == "texture" && w.Length == 2) { tex = w[1]; continue; }
-                if (w.Length != 12) throw new FormatException(path + ": expected 12 fields in \"" + line + "\"");
-                var f = new float[9];
-                for (int i = 0; i < 9; i++) f[i] = float.Parse(w[i + 2], CultureInfo.InvariantCulture);
-                int parent = int.Parse(w[1], CultureInfo.InvariantCulture);
-                // Parents come first, so Solve places every part in one pass in file order.
-                if (parent >= parts.Count) throw new FormatException(path + ": " + w[0] + " comes before its parent");
-                var go = new GameObject(w[0]);
-                go.transform.SetParent(root.transform, false);
-                go.AddComponent<MeshFilter>().sharedMesh = Box(w[0], new Vector3(f[3], f[4], f[5]), new Vector3(f[6], f[7], f[8]),
-                    Fx.Hex(int.Parse(w[11], NumberStyles.HexNumber, CultureInfo.InvariantCulture)));
-                var mr = go.AddComponent<MeshRenderer>();
-                // the blob shadow (Fx) already marks him on the floor
-                mr.shadowCastingMode = ShadowCastingMode.Off;
-                parts.Add(new Part { parent = parent, pivot = new Vector3(f[0], f[1], f[2]), t = go.transform, mr = mr });
+                foreach (string line in File.ReadAllLines(path))
+                {
+                    string[] w = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    if (w.Length == 0 || w[0].StartsWith("#")) continue;
+                    if (w[0] == "texture" && w.Length == 2) { tex = w[1]; continue; }
+                    if (w.Length != 12) throw new FormatException(path + ": expected 12 fields in \"" + line + "\"");
+                    var f = new float[9];
+                    for (int i = 0; i < 9; i++) f[i] = float.Parse(w[i + 2], CultureInfo.InvariantCulture);
+                    int parent = int.Parse(w[1], CultureInfo.InvariantCulture);
+                    // Parents come first, so Solve places every part in one pass in file order.
+                    if (parent >= parts.Count) throw new FormatException(path + ": " + w[0] + " comes before its parent");
+                    var go = new GameObject(w[0]);
+                    go.transform.SetParent(root.transform, false);
+                    go.AddComponent<MeshFilter>().sharedMesh = Box(w[0], new Vector3(f[3], f[4], f[5]), new Vector3(f[6], f[7], f[8]),
+                        Fx.Hex(int.Parse(w[11], NumberStyles.HexNumber, CultureInfo.InvariantCulture)));
+                    var mr = go.AddComponent<MeshRenderer>();
+                    // the blob shadow (Fx) already marks him on the floor
+                    mr.shadowCastingMode = ShadowCastingMode.Off;
+                    parts.Add(new Part { parent = parent, pivot = new Vector3(f[0], f[1], f[2]), t = go.transform, mr = mr });
+                }
+                // The animator moves parts by index, so the file must hold exactly its parts.
+                if (parts.Count != Pose.Count) throw new FormatException(path + ": " + parts.Count + " parts, the animator moves " + Pose.Count);
             }
-            // The animator moves parts by index, so the file must hold exactly its parts.
-            if (parts.Count != Pose.Count) throw new FormatException(path + ": " + parts.Count + " parts, the animator moves " + Pose.Count);
+            catch
+            {
+                Object.Destroy(root);
+                throw;
+            }
             Texture t = tex != null ? Assets.Tex(tex) : (Texture)Assets.White;
             // Opaque until the camera comes close and fades him (Alpha), then the blended copy.
             opaque = Assets.Material(t, 2);
