@@ -45,8 +45,9 @@ public class NewMovement : MonoSingleton<NewMovement>
         gameObject.tag = "Player";
         gameObject.layer = 2;
         // The game's physics settings: the player's layers (2, and 15 while invincible) pass through
-        // the enemies' (10, 11); enemies reach him through their own attack checks.
-        foreach (int mine in new[] { 2, 15 }) { Physics.IgnoreLayerCollision(mine, 10); Physics.IgnoreLayerCollision(mine, 11); }
+        // the enemies' (10, 11), whose attack checks reach him, and the items' (22), so a held item
+        // never pushes its holder.
+        foreach (int mine in new[] { 2, 15 }) { Physics.IgnoreLayerCollision(mine, 10); Physics.IgnoreLayerCollision(mine, 11); Physics.IgnoreLayerCollision(mine, 22); }
         rb = GetComponent<Rigidbody>() ?? gameObject.AddComponent<Rigidbody>();
         rb.useGravity = true;
         playerCollider = GetComponent<CapsuleCollider>();
@@ -206,6 +207,8 @@ public class CameraController : MonoSingleton<CameraController>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void LateUpdate()
     {
+        // The camera owns its view: the FOV comes back from defaultFov each frame, before the plug-in's late update.
+        cam.fieldOfView = defaultFov;
         rotationX = Mathf.Clamp(rotationX, -90f, 90f);
         NewMovement nm = MonoSingleton<NewMovement>.Instance;
         if (nm != null)
