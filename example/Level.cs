@@ -12,6 +12,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
 using UnityEngine.InputSystem;
+using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
 
@@ -30,28 +31,47 @@ namespace BeltaLin.Example
         public readonly List<Breakable> Breakables = new List<Breakable>();
         public readonly List<Glass> Panes = new List<Glass>();
         public readonly List<Projectile> Projectiles = new List<Projectile>();
+        public readonly List<ParryReceiver> Receivers = new List<ParryReceiver>();
+        public readonly List<ParticleSystemRenderer> HeatWaves = new List<ParticleSystemRenderer>();
+        // Each heat wave's max particle size as the main camera last drew it.
+        readonly Dictionary<ParticleSystemRenderer, float> drawnSize = new Dictionary<ParticleSystemRenderer, float>();
         // Settings the scenario changed, with their values from before; the next scene, of this level or
-        // of one started after it, puts them back.
+        // of one started after it, puts them back, or else the end of the process.
         static readonly Dictionary<ConfigEntryBase, object> changed = new Dictionary<ConfigEntryBase, object>();
         readonly Dictionary<EnemyIdentifier, float> seenHealth = new Dictionary<EnemyIdentifier, float>();
         int seenHp = -1, seenErrors;
 
         Level(TextWriter output) { this.output = output; }
 
-        // Loads the plug-in unless it is already running, then starts an empty level.
-        public static Level Start(TextWriter output)
+        // Loads the plug-in unless it is already running, then starts an empty level. The settings folder
+        // counts only for the load, as the loader reads it once.
+        public static Level Start(TextWriter output, string settingsFolder = null)
         {
             current = new Level(output);
-            if (FisterController.Instance == null) Load();
+            if (FisterController.Instance == null) Load(settingsFolder);
             current.Scene("Level");
             return current;
         }
 
-        static void Load()
+        static void Load(string configDir)
         {
-            // A fresh settings folder per process, so a scenario's `set` never outlives it.
-            string configDir = Directory.CreateTempSubdirectory("beltalin-config-").FullName;
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(configDir, true);
+            // The folder given, where a user's own .cfg lasts, or a fresh one per process. A scenario's `set`
+            // never outlives the process in either.
+            bool temporary = configDir == null;
+            configDir ??= Directory.CreateTempSubdirectory("beltalin-config-").FullName;
+            AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+            {
+                PutBack();
+                if (temporary) Directory.Delete(configDir, true);
+            };
+            // The game's physics settings: an enemy's limbs (layer 11) pass through the body they sit in (layer 10).
+            Physics.IgnoreLayerCollision(10, 11);
+            // Hooked before the plug-in's own camera hooks, so it runs while the frame's settings still hold.
+            Camera.onPostRender += cam =>
+            {
+                if (current != null && cam.CompareTag("MainCamera"))
+                    foreach (var h in current.HeatWaves) current.drawnSize[h] = h.maxParticleSize;
+            };
             // The loader already writes each log line to the console.
             ManualLogSource.LogEvent += (level, _, text) => current?.Print("log " + level + ": " + text, false);
             FisterCombat.ObserveEvents(e => Say("event: " + e));
@@ -118,7 +138,8 @@ namespace BeltaLin.Example
                     c.isTrigger = true;
                     var p = go.AddComponent<Projectile>();
                     p.safeEnemyType = e.enemyType;
-                    if (a.Length > 2) p.speed = F(a[2]);
+                    if (a.Length > 2 && a[2] != "unparryable") p.speed = F(a[2]);
+                    p.unparryable = a.Contains("unparryable");
                     Projectiles.Add(p);
                     break;
                 }
@@ -135,6 +156,21 @@ namespace BeltaLin.Example
                 case "breakable": Put(Breakables, "Breakable", a, Vector3.one).weak = a.Contains("weak"); break;
                 // A pane across the z axis.
                 case "glass": Put(Panes, "Glass", a, new Vector3(2f, 2f, 0.2f)); break;
+                case "receiver": Put(Receivers, "Receiver", a, Vector3.one); break;
+                case "heatwave":
+                {
+                    // The game's heat distortion: particles drawn with its heat-wave shader, authored larger
+                    // than the plug-in's cap.
+                    var go = new GameObject("HeatWave#" + HeatWaves.Count);
+                    go.transform.position = V(a, 1);
+                    var r = go.AddComponent<ParticleSystemRenderer>();
+                    r.sharedMaterial = new Material(Shader.Find("Custom/HeatWave"));
+                    r.maxParticleSize = 0.5f;
+                    HeatWaves.Add(r);
+                    break;
+                }
+                // As the game's hazards and explosions hurt the player.
+                case "hurt": Player.GetHurt(int.Parse(a[1]), true); break;
                 case "levelend": Player.levelOver = true; break;
                 case "pause":
                     // The game's pause stops time as well.
@@ -166,11 +202,11 @@ namespace BeltaLin.Example
             InputControls.ReleaseAll();
             Time.timeScale = 1f;
             EngineLoop.Frame();
-            foreach (var kv in changed) kv.Key.BoxedValue = kv.Value;
-            changed.Clear();
+            PutBack();
             SceneManager.LoadScene(name);
             Player = null;
             Enemies.Clear(); Items.Clear(); Zones.Clear(); Breakables.Clear(); Panes.Clear(); Projectiles.Clear();
+            Receivers.Clear(); HeatWaves.Clear(); drawnSize.Clear();
             seenHealth.Clear();
             seenHp = -1;
             seenErrors = EngineLoop.Errors.Count;
@@ -182,7 +218,14 @@ namespace BeltaLin.Example
             var arm = new GameObject("Arm").AddComponent<FistControl>();
             var punch = new GameObject("Punch");
             punch.transform.SetParent(arm.transform, false);
-            punch.AddComponent<Punch>();
+            // The fist's heavy-hit sound, spawned where a heavy punch lands.
+            punch.AddComponent<Punch>().heavyHit = new GameObject("HeavyHit");
+        }
+
+        static void PutBack()
+        {
+            foreach (var kv in changed) kv.Key.BoxedValue = kv.Value;
+            changed.Clear();
         }
 
         // Static level geometry sits on the game's environment layer 8.
@@ -221,6 +264,14 @@ namespace BeltaLin.Example
             eid.bigEnemy = heavy;
             eid.flying = flying;
             if (eid.isBoss) go.AddComponent<BossHealthBar>();
+            // The game's drawn body and jointed skeleton: limbs hang by joints from a pelvis, all kinematic
+            // while the animator poses them, inside the capsule and scaled with it.
+            go.AddComponent<Animator>();
+            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+            float s = col.height / 2f;
+            Rigidbody pelvis = Bone("Pelvis", go.transform, col.center, 0.2f * s);
+            foreach (var (limb, x, y) in new[] { ("ArmL", -0.3f, 0.4f), ("ArmR", 0.3f, 0.4f), ("LegL", -0.2f, -0.5f), ("LegR", 0.2f, -0.5f) })
+                Bone(limb, pelvis.transform, new Vector3(x, y, 0f) * s, 0.15f * s).gameObject.AddComponent<Joint>().connectedBody = pelvis;
             go.AddComponent<EnemyIdentifierIdentifier>();
             go.AddComponent<SwingCheck2>();
             // A drone has no Enemy body in the game; husks walk as zombies, the rest as machines.
@@ -234,6 +285,17 @@ namespace BeltaLin.Example
             }
             Enemies.Add(eid);
             seenHealth[eid] = eid.health;
+        }
+
+        static Rigidbody Bone(string name, Transform parent, Vector3 at, float radius)
+        {
+            var go = new GameObject(name) { layer = 11 };
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = at;
+            go.AddComponent<SphereCollider>().radius = radius;
+            var rb = go.AddComponent<Rigidbody>();
+            rb.isKinematic = true;
+            return rb;
         }
 
         // The game's default bindings, which the plug-in copies; a raw path like <Keyboard>/space passes as is.
@@ -301,13 +363,28 @@ namespace BeltaLin.Example
             if (Player == null) { Print("status: no player"); return; }
             Print($"status: t {Time.time:F2} player pos {Player.transform.position} vel {Player.rb.velocity} hp {Player.hp}"
                 + $" mode {(FisterMode.Active ? "on" : "off")} charge {FisterController.Instance.player.sim.Charge():F2}");
+            // The style meter as the game shows it, what the camera drew over the scene, and the heavy-hit sounds spawned.
+            var hud = MonoSingleton<StyleHUD>.Instance;
+            Print($"status: style {hud.points} last {hud.awarded.LastOrDefault() ?? "none"}"
+                + $" tint draws {MonoSingleton<CameraController>.Instance.cam.GetCommandBuffers(CameraEvent.AfterForwardAlpha).Sum(b => b.draws.Count)}"
+                + $" heavy hits {Resources.FindObjectsOfTypeAll<GameObject>().Count(g => g.name == "HeavyHit(Clone)")}");
             foreach (EnemyIdentifier e in Enemies)
                 Print(e == null ? "status: (destroyed)"
-                    : $"status: {N(e)} {e.enemyType} pos {FisterWorld.CentreUnity(e)} health {FisterWorld.Health(e):F2} {State(e)}");
+                    : $"status: {N(e)} {e.enemyType} pos {FisterWorld.CentreUnity(e)} health {FisterWorld.Health(e):F2} {State(e)} {Body(e)}");
             foreach (var i in Items) Print($"status: {i.name} pos {i.transform.position} {(i.pickedUp ? "held" : "free")}");
             foreach (var z in Zones) Print($"status: {z.name} holds {(z.placedItem != null ? z.placedItem.name : "nothing")}");
             foreach (var b in Breakables) Print($"status: {b.name} {(b.broken ? "broken" : "whole")}");
             foreach (var g in Panes) Print($"status: {g.name} {(g.broken ? "broken" : "whole")}");
+            foreach (var r in Receivers) Print($"status: {r.name} parried {r.parries}");
+            foreach (var h in HeatWaves)
+                Print($"status: {h.name} max size {h.maxParticleSize:F2}, drawn with {(drawnSize.TryGetValue(h, out float d) ? d : h.maxParticleSize):F2}");
+        }
+
+        // Whether the animator poses the body, and how many of its jointed bones it holds (kinematic).
+        static string Body(EnemyIdentifier e)
+        {
+            Joint[] bones = e.GetComponentsInChildren<Joint>();
+            return $"animator {(e.GetComponent<Animator>().enabled ? "on" : "off")} bones {bones.Count(j => j.GetComponent<Rigidbody>().isKinematic)}/{bones.Length} held";
         }
 
         static string State(EnemyIdentifier e)
