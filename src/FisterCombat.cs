@@ -299,7 +299,7 @@ namespace BeltaLin
         {
             diveHitAnyone = false;
             airKickHomingTarget = airKickLockTarget = null;
-            grabbed = null;
+            ReleaseGrabbed(false);
             railingHit.Clear();
             ascentHit.Clear();
             taps.Clear();

@@ -128,6 +128,8 @@ namespace BeltaLin
         void Free(Piece p)
         {
             if (p.go == null) return;
+            // A freed icon piece may be taken by another effect, so the icon lets go of it.
+            if (p == icon) icon = null;
             p.go.SetActive(false);
             (p.opaque ? freeOpaque : freeClear).Push(p);
         }
@@ -665,8 +667,8 @@ namespace BeltaLin
                 float t = q.age / q.life;
                 // Follows the player's feet when a follow target exists; otherwise it stays where
                 // it is.
-                var anchor = FisterCamera.HasFollow ? FisterCamera.FollowFeet : q.go.transform.position;
-                q.go.transform.position = anchor + Vector3.up * (3.3165f + 0.35f * t) * S;
+                if (FisterCamera.HasFollow)
+                    q.go.transform.position = FisterCamera.FollowFeet + Vector3.up * (3.3165f + 0.35f * t) * S;
                 q.go.transform.localScale = Vector3.one * (1.1f * (1f + 0.35f * t) * S);
                 Billboard(q.go.transform);
                 SetColor(q, new Color(1, 1, 1, t <= 0.65f ? 1f : 1f - (t - 0.65f) / 0.35f));

@@ -154,6 +154,14 @@ namespace BeltaLin.Tests
             int before = Near();
             l.Run("release fist\nwait 0.05");
             Assert.True(Near() >= before + 10);
+            // A critical icon whose expired piece a later effect took over shows anew.
+            bool IconShown() => Resources.FindObjectsOfTypeAll<GameObject>().Any(g => g.name == "fx" && g.activeInHierarchy && g.GetComponent<MeshRenderer>().sharedMaterial.mainTexture == Assets.Tex("criticalfist"));
+            Fx.Instance.CriticalIcon();
+            l.Run("wait 1");
+            Fx.Instance.Ring(hit, Vector3.up, Color.white, 0.3f, 1f, 5f, 1f);
+            l.Run("wait 0.1");
+            Fx.Instance.CriticalIcon();
+            Assert.True(IconShown());
             // A grab that catches nobody starts its cooldown, drawn as the right arc while it runs; it flashes and is gone.
             l = Play(Floor + "player 0 1.5 0\nwait 0.1");
             Assert.Empty(GUI.drawn);
