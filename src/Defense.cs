@@ -24,7 +24,7 @@ namespace BeltaLin
         /// </summary>
         internal static void MarkParry()
         {
-            Sim.MarkParrySuccessful(0);
+            Sim.MarkParrySuccessful(ParryKind.Aerial);
             FisterController.Instance.player.combat.HandleEvents(MonoSingleton<NewMovement>.Instance);
         }
 

@@ -122,7 +122,7 @@ namespace BeltaLin
             if (nm != null)
             {
                 // Scaled distance 70 gives 1 - 50/100 = 0.5; 90 or more hits the 0.3 floor.
-                float d = Vector3.Distance(nm.transform.position, at) / 1.1798415f;
+                float d = Vector3.Distance(nm.transform.position, at) / Units.S;
                 falloff = Mathf.Clamp(1f - (d - 20f) / 100f, 0.3f, 1f);
             }
             float effective = Mathf.Clamp01(volume * UserVolume * falloff);

@@ -77,16 +77,16 @@ namespace BeltaLin
             // ≈ 0.463, so slab ≈ 0.51. It is never under 0.25.
             float slab = Mathf.Max(0.25f,
                 Mathf.Sqrt(near * near + nearVert * nearVert * (1f + cam.aspect * cam.aspect)) + 0.05f);
-            Vector3 head = FollowFeet + up * 2.7136354f;
+            Vector3 head = FollowFeet + up * (HeadAboveFeet * Units.S);
 
             // Raise the pivot above the head, but stop short of any ceiling in the way.
-            const float pivotReach = 1.4748019f;
+            const float pivotReach = PivotAboveHead * Units.S;
             Vector3 pivot = head + up * pivotReach;
             if (Physics.SphereCast(head, slab, up, out RaycastHit hit, pivotReach, layers, QueryTriggerInteraction.Ignore))
                 pivot = head + up * Mathf.Max(0f, hit.distance - 0.05f);
 
             // How far out the camera sits follows the lens (see DistanceFor).
-            float desired = DistanceFor(cam.fieldOfView) * 1.1798415f;
+            float desired = DistanceFor(cam.fieldOfView) * Units.S;
             // Sweep the whole near slab back from the pivot, so no wall cuts into the view.
             Vector3 dir = rot * Vector3.back;
             float hitDist = desired;

@@ -18,8 +18,8 @@ namespace BeltaLin
     internal sealed class FisterCombat
     {
         /// <summary>Punch kinds carried in Event.kind.</summary>
-        private const int CriticalDashPunch = 2;
-        private const int UppercutPunch = 3;
+        private const int CriticalDashPunch = Ev.PUNCH_CRITICAL_DASH;
+        private const int UppercutPunch = Ev.PUNCH_ROCKET;
 
         private readonly FisterPlayer owner;
 
@@ -154,7 +154,7 @@ namespace BeltaLin
                     if (e.flag) SelfKill(nm);
                     break;
                 case EventType.RailingMegaBoost:
-                    fx?.MegaBoost(feet + Vector3.up * 1.1798415f);
+                    fx?.MegaBoost(feet + Vector3.up * Units.S);
                     FisterAudio.Play("railing-sonic-boom", feet, 1f, 1f);
                     break;
                 case EventType.GroundPunchHop:
@@ -185,7 +185,7 @@ namespace BeltaLin
                     // success feedback.
                     FisterAudio.Play("parry-success", feet, 1.8f, 1f);
                     FisterController.Instance.anim.TriggerImpactFrame(0.1f);
-                    fx?.Parry(feet + Vector3.up * 1.1798415f);
+                    fx?.Parry(feet + Vector3.up * Units.S);
                     fx?.Flash(new Color(0.6235294f, 0.8431373f, 1f), 0.35f);
                     break;
                 case EventType.GrabStart:
@@ -247,7 +247,7 @@ namespace BeltaLin
             // from the camera, so a body angled toward the ground doesn't fire the
             // ray into the floor
             Vector3 dir = Quaternion.Euler(-cc.rotationX, cc.rotationY, 0f) * Vector3.forward;
-            foreach (var c in Physics.OverlapCapsule(p1, p1 + dir * (5f * 1.1798415f), 1.5f,
+            foreach (var c in Physics.OverlapCapsule(p1, p1 + dir * (5f * Units.S), 1.5f,
                                                       ~0, QueryTriggerInteraction.Collide))
             {
                 // Only the first enabled receiver is parried, in whatever order the overlap
@@ -517,7 +517,7 @@ namespace BeltaLin
             RaycastHit wall;
             // Uppercuts never strike walls. Other punches only test walls when no enemy was hit.
             if (kind != UppercutPunch
-                && Physics.Raycast(Units.PosToUnity(origin), Units.DirToUnity(direction), out wall, 5.8992076f,
+                && Physics.Raycast(Units.PosToUnity(origin), Units.DirToUnity(direction), out wall, 5f * Units.S,
                                    LayerMaskDefaults.Get(LMD.Environment), QueryTriggerInteraction.Ignore))
             {
                 FisterAudio.Play("crack", wall.point, volume, 1f);
@@ -580,7 +580,7 @@ namespace BeltaLin
             var c = FisterWorld.CentreUnity(eid);
             // The result stays between 0.4 and 6, so a collider centre at or below the feet still
             // gives a usable height.
-            return Mathf.Clamp(Mathf.Max(0.5f, c.y - eid.transform.position.y) / 1.1798415f, 0.4f, 6f);
+            return Mathf.Clamp(Mathf.Max(0.5f, c.y - eid.transform.position.y) / Units.S, 0.4f, 6f);
         }
 
         /// <summary>Distance from a point to the segment a-b, ignoring vertical offsets within halfHeight.</summary>
@@ -682,7 +682,7 @@ namespace BeltaLin
         private void ResolveOverchargeExplode(NewMovement nm, Ev e)
         {
             Vector3 feet = FisterPlayer.Feet(nm);
-            Fx.Instance?.Explode(feet + Vector3.up * 1.1798415f);
+            Fx.Instance?.Explode(feet + Vector3.up * Units.S);
             FisterAudio.Play("explode", feet, 1f, 1f);
             Shake(1f);
             foreach (var ent in FisterWorld.Targets(e.position, 8f))
@@ -780,10 +780,10 @@ namespace BeltaLin
             Vec3 forward = FMath.YawForward(Yaw);
             // The next position is one 60 Hz step ahead, scaled by TravelScale. The sweeps test
             // the segment from pos to next.
-            Vec3 next = pos.Add(vel.Mul(1f / 60f * owner.TravelScale()));
+            Vec3 next = pos.Add(vel.Mul(FisterPlayer.DT * owner.TravelScale()));
             // The query radius covers the distance travelled this step plus an 8-unit margin for
             // body size.
-            float sweep = vel.Length() * (1f / 60f) + 8f;
+            float sweep = vel.Length() * FisterPlayer.DT + 8f;
 
             if (holding)
             {

@@ -221,7 +221,7 @@ namespace BeltaLin
         void PlaceBodyAndCamera(CameraController cc, NewMovement nm)
         {
             var sim = player.sim;
-            var feet = nm.transform.position - nm.transform.up * 1.5f;
+            var feet = nm.transform.position - nm.transform.up * Units.FeetBelowTransform;
             float yaw = Units.SimYaw(cc.rotationY);
             float pitch = cc.rotationX * Mathf.Deg2Rad;
             float dt = Time.deltaTime;
@@ -237,7 +237,7 @@ namespace BeltaLin
                 position = Units.BodyCentreFromFeet(feet),
                 forceRagdoll = nm.dead,
                 hasGround = env.groundClearance < 5f,
-                groundZ = Units.BodyCentreFromFeet(feet).z - 0.8f - env.groundClearance,
+                groundZ = Units.BodyCentreFromFeet(feet).z - Units.BodyCentre - env.groundClearance,
                 hasWall = env.contact && Mathf.Abs(env.contactNormal.z) < 0.7f,
                 wallPoint = env.contactPoint,
                 wallNormal = env.contactNormal
@@ -250,7 +250,7 @@ namespace BeltaLin
             float peak = shake * MonoSingleton<PrefsManager>.Instance.GetFloat("screenShake", 1f);
             // Example: shake 1 with the screen shake setting at 1 gives an offset radius of about
             // 0.71.
-            FisterCamera.Shake = peak > 0f ? UnityEngine.Random.insideUnitSphere * (peak * 0.6f * 1.1798415f) : Vector3.zero;
+            FisterCamera.Shake = peak > 0f ? UnityEngine.Random.insideUnitSphere * (peak * 0.6f * Units.S) : Vector3.zero;
             // Shake decays by 3 per real second, so a shake of 1 is gone in about 0.33 s.
             shake = Mathf.Max(0f, shake - Time.unscaledDeltaTime * 3f);
             // Example: FovFeel 0.5 widens the view by 3 degrees over the default.
@@ -260,8 +260,8 @@ namespace BeltaLin
             body.Alpha = FisterCamera.BodyAlpha;
             body.Draw(lastPose, feet, yaw, cc.cam, FisterCamera.ViewRotation);
             Fx.Instance?.LateFrame(feet, FisterCamera.ViewRotation);
-            // hand point on body part 2
-            lastHand = body.PartPointWorld(lastPose, 2, new Vector3(0f, -1.05f, 0f));
+            // hand point on the right arm
+            lastHand = body.PartPointWorld(lastPose, Pose.ArmR, new Vector3(0f, -1.05f, 0f));
             FisterItems.LateFrame(lastHand,
                 Quaternion.Euler(0f, BodyRenderer.Heading(lastPose, yaw) * Mathf.Rad2Deg, 0f));
         }

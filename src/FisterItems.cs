@@ -42,7 +42,7 @@ namespace BeltaLin
             if (p == null) return false;
             ItemIdentifier held = Held;
 
-            float reach = 5.8992076f;
+            float reach = 5f * Units.S;
             // Triggers are included so placement zones are found. The capsule runs from the head
             // along the aim for the full reach, with radius 1.2.
             Collider[] cols = Physics.OverlapCapsule(head, head + aim * reach, 1.2f, 1 << ItemLayer, QueryTriggerInteraction.Collide);

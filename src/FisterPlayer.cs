@@ -15,7 +15,7 @@ namespace BeltaLin
         internal const float StepFister = 1.1f;
 
         // Unity units per simulation unit.
-        private const float SimToUnity = 1.1798415f;
+        private const float SimToUnity = Units.S;
 
         internal float yaw;
         internal float pitch;
@@ -57,7 +57,7 @@ namespace BeltaLin
         internal static Vector3 Feet(NewMovement nm)
         {
             // The feet are 1.5 units below the rigidbody along the body's up.
-            return nm.rb.position - nm.transform.up * 1.5f;
+            return nm.rb.position - nm.transform.up * Units.FeetBelowTransform;
         }
 
         internal void FixedStep(NewMovement nm)

@@ -186,7 +186,7 @@ namespace BeltaLin
             Vector3 unityCenter = Units.PosToUnity(centreSim);
             // The fister radius is scaled to Unity units, plus a flat 2-unit margin. A radius of
             // 2.5 becomes about 4.95.
-            float unityRadius = radiusFister * 1.1798415f + 2f;
+            float unityRadius = radiusFister * Units.S + 2f;
             float r2 = unityRadius * unityRadius;
             foreach (EnemyIdentifier eid in tracker.enemies)
             {
@@ -231,10 +231,10 @@ namespace BeltaLin
             // The ray starts 0.3 above the origin, and the 0.3 is taken off again. The result is
             // in fister units.
             if (Physics.Raycast(from, Vector3.down, out RaycastHit hit, 30f, LayerMaskDefaults.Get(LMD.Environment), QueryTriggerInteraction.Ignore))
-                return Mathf.Max(0, hit.distance - 0.3f) / 1.1798415f;
-            // With no floor within 30 Unity units, the clearance is reported as 30 / 1.1798415,
+                return Mathf.Max(0, hit.distance - 0.3f) / Units.S;
+            // With no floor within 30 Unity units, the clearance is reported as 30 / Units.S,
             // about 25.4.
-            return 30 / 1.1798415f;
+            return 30 / Units.S;
         }
 
         internal static bool IsClearlyAirborne(EnemyIdentifier eid)
@@ -453,7 +453,7 @@ namespace BeltaLin
                 // through the game's own knockback
                 Enemy enemy = EnemyOf(eid);
                 if (enemy != null && enemy.CanBeKnockedBack())
-                    enemy.KnockBack(Units.DirToUnity(velSim) * 11.798415f);
+                    enemy.KnockBack(Units.DirToUnity(velSim) * (Units.S * 10f));
             }
         }
 
@@ -490,7 +490,7 @@ namespace BeltaLin
         {
             // The velocity is turned into a Unity-unit vector once, here, and then written
             // unchanged on each corpse tick.
-            Corpses.Add(new Corpse { eid = eid, vel = Units.DirToUnity(velSim) * 1.1798415f, frames = 12 });
+            Corpses.Add(new Corpse { eid = eid, vel = Units.DirToUnity(velSim) * Units.S, frames = 12 });
         }
 
         // A body that cannot be launched stands and takes the hit: capped impact
@@ -527,7 +527,7 @@ namespace BeltaLin
                 // The knockback is horizontal only, and its size is capped at a speed of 24.
                 float push = Mathf.Min(speed * 0.25f, 6f);
                 BeltaLin.Core.Vec3 dir = new BeltaLin.Core.Vec3(velSim.x, velSim.y, 0).Normalized();
-                try { e.KnockBack(Units.DirToUnity(dir) * (push * 1.1798415f * 10f)); }
+                try { e.KnockBack(Units.DirToUnity(dir) * (push * Units.S * 10f)); }
                 catch (Exception) { }
             }
         }
@@ -782,7 +782,7 @@ namespace BeltaLin
             {
                 BeltaLin.Core.Vec3 at = BodyCentre(v.eid);
                 EnemyIdentifier swept = null;
-                Vector3 travel = Units.DirToUnity(v.vel) * 1.1798415f;
+                Vector3 travel = Units.DirToUnity(v.vel) * Units.S;
                 float nearest = float.MaxValue;
                 // The sweep reaches three ticks ahead plus 0.3. At 10 fister/s and dt 0.02 that is
                 // 11.8 * 0.06 + 0.3, or about 1.01 Unity units.
@@ -824,13 +824,12 @@ namespace BeltaLin
                 // Extra is the velocity the body lost since the last tick's write, in fister
                 // units. Physics contacts cause the loss, since nothing else writes rb.velocity
                 // between ticks.
-                float extra = (v.lastSet - after).magnitude / 1.1798415f;
+                float extra = (v.lastSet - after).magnitude / Units.S;
                 if (extra > 0.5f)
                 {
-                    // 0.84757143 is the reciprocal of 1.1798415, so this turns the Unity velocity
-                    // back into fister units.
-                    BeltaLin.Core.Vec3 intended = Units.DirToSim(after).Mul(0.84757143f);
-                    BeltaLin.Core.Vec3 kept = Units.DirToSim(v.lastSet - after).Mul(0.84757143f);
+                    // Multiplying by 1 / S turns the Unity velocity back into fister units.
+                    BeltaLin.Core.Vec3 intended = Units.DirToSim(after).Mul(1f / Units.S);
+                    BeltaLin.Core.Vec3 kept = Units.DirToSim(v.lastSet - after).Mul(1f / Units.S);
                     // The carry takes the velocity physics left it with, minus a tenth of what was
                     // lost, so a body bounces off a wall instead of pushing into it.
                     v.vel = intended.Sub(kept.Mul(0.1f));
@@ -883,7 +882,7 @@ namespace BeltaLin
             lv.x *= drag;
             lv.y *= drag;
 
-            Vector3 newVel = Units.DirToUnity(lv) * 1.1798415f;
+            Vector3 newVel = Units.DirToUnity(lv) * Units.S;
             v.rb.velocity = newVel;
             // The velocity written here is what the next tick's collision check compares against.
             v.lastSet = newVel;

@@ -20,7 +20,7 @@ namespace BeltaLin
         /// Multiplies every length, speed, size and acceleration below. Distances taken from world
         /// positions are divided by it before being compared with unscaled thresholds.
         /// </summary>
-        const float S = 1.1798415f;
+        const float S = Units.S;
         readonly List<Piece> live = new List<Piece>(256);
         readonly Stack<Piece> freeOpaque = new Stack<Piece>();   // opaque
         readonly Stack<Piece> freeClear = new Stack<Piece>();    // clear queue

@@ -1,9 +1,9 @@
 namespace BeltaLin.Core
 {
-    // Int constants, not an enum: they travel in the int Event.kind and Defense passes a literal 0.
+    // Int constants, not an enum: they travel in the int Event.kind.
     public static class ParryKind
     {
-        // 0 is what Defense passes for a parried enemy attack, and that answer is the parry jump:
+        // Aerial is what Defense passes for a parried enemy attack, and that answer is the parry jump:
         // with no jump key it is, beside the ground-punch hop, how John reaches ledges (hence
         // ParryJumpLaunch's "keep >= 0.8"). Receivers and kick redirects name Projectile outright.
         public const int Aerial = 0;
