@@ -65,16 +65,14 @@ namespace BeltaLin
         internal static void Counter(EnemyIdentifier eid, Vector3 attackForward)
         {
             if (eid == null || eid.dead) { return; }
-            float k = 100f;
             Vec3 fromVictimToHim = FisterWorld.BodyCentre(eid).Sub(Units.BodyCentreFromFeet(FisterPlayer.Feet(MonoSingleton<NewMovement>.Instance)));
             Vec3 dir = new Vec3(fromVictimToHim.x, fromVictimToHim.y, 0f).Normalized();
             // A result shorter than 0.5 is treated as no usable direction, for when the two bodies
             // coincide. The reversed attack direction is used instead.
             if (dir.Length() < 0.5f) { dir = Units.DirToSim(-attackForward); }
             dir.z = 0.3f;
-            // With k at 100 the launch speed is 60.
-            float kick = Mathf.Min(60f, k);
-            FisterWorld.Launch(eid, dir.Normalized().Mul(kick), 2f, 3f, true, false);
+            // The launch speed is 60.
+            FisterWorld.Launch(eid, dir.Normalized().Mul(60f), 2f, 3f, true, false);
         }
     }
 

@@ -67,7 +67,7 @@ namespace BeltaLin
             Vector3 up = cc.gravityRotation * Vector3.up;
 
             // Only the environment stops the camera.
-            int layers = (int)LayerMaskDefaults.Get(LMD.Environment);
+            int layers = LayerMaskDefaults.Get(LMD.Environment);
 
             float near = cam.nearClipPlane;
             // The whole near slab has to fit in the gap to the nearest geometry - so its radius is the

@@ -87,7 +87,7 @@ namespace BeltaLin
 
         #region Event handling
         /// <summary>
-        /// Subscriptions only accumulate; the shown code never removes one.
+        /// Subscriptions only accumulate; nothing removes one.
         /// </summary>
         private static Action<Ev> EventObserved;
 
@@ -111,7 +111,7 @@ namespace BeltaLin
                     break;
                 case EventType.PunchThrown:
                     FisterAudio.Play("punch", feet, 1f, 1f);
-                    FisterController.Instance.anim.TriggerPunch((float)e.strength, owner.pitch);
+                    FisterController.Instance.anim.TriggerPunch(e.strength, owner.pitch);
                     ResolvePunch(nm, e);
                     break;
                 case EventType.RocketPunchLaunch:
@@ -133,7 +133,7 @@ namespace BeltaLin
                     // scaled by the window the dash actually closed at, not charge:
                     // a kick that spends its time in flight shouldn't shake like one
                     // that ends on the contact frame
-                    float shakeScale = FMath.Clamp((float)lastAirKickScale, 0.5f, 1.5f);
+                    float shakeScale = FMath.Clamp(lastAirKickScale, 0.5f, 1.5f);
                     fx?.AirKickWhiff(sp, shakeScale);
                     FisterController.Instance.anim.TriggerImpactFrame(0.04f + 0.025f * shakeScale);
                     Shake(0.25f * shakeScale);
@@ -145,7 +145,7 @@ namespace BeltaLin
                 case EventType.RailingBounce:
                     sim.ScaleLaunch(Tuning.RailingBounce.Value);
                     // 1.1f/88: 88 m/s hook speed counts as one unit of reverse
-                    float size = e.flag ? 2.35f : FMath.Clamp((float)e.value / 1.1f / 88f, 1f, 2.25f);
+                    float size = e.flag ? 2.35f : FMath.Clamp(e.value / 1.1f / 88f, 1f, 2.25f);
                     fx?.RailingBounce(sp, size);
                     FisterAudio.Play("crack", sp, 1f, 0.9f);
                     Shake(0.2f * size);
@@ -206,21 +206,21 @@ namespace BeltaLin
                     ResolveOverchargeExplode(nm, e);
                     break;
                 case EventType.RagdollImpact:
-                    fx?.Impact(sp, Mathf.Min(1f, (float)e.value / 15f));
-                    FisterAudio.Play("crack", sp, Mathf.Min(1f, 0.3f + (float)e.value / 20f), 1f);
+                    fx?.Impact(sp, Mathf.Min(1f, e.value / 15f));
+                    FisterAudio.Play("crack", sp, Mathf.Min(1f, 0.3f + e.value / 20f), 1f);
                     // While the late parry window is open, impact damage is held back instead of
                     // dealt, so a late wall parry can still cancel it.
                     if (sim.parryLateWindow > 0f)
                     {
-                        pendingImpactDamage += (float)e.value;
+                        pendingImpactDamage += e.value;
                         // Several impacts add up, and the timestamp moves to the latest one, so
                         // the wait is measured from the last impact.
                         pendingImpactAt = owner.clock;
                     }
-                    else SelfDamage(nm, (float)e.value);
+                    else SelfDamage(nm, e.value);
                     break;
                 case EventType.SelfDamage:
-                    SelfDamage(nm, (float)e.value);
+                    SelfDamage(nm, e.value);
                     break;
                 case EventType.Ragdoll:
                     // going ragdoll releases whatever is held

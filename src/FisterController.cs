@@ -265,7 +265,5 @@ namespace BeltaLin
             FisterItems.LateFrame(lastHand,
                 Quaternion.Euler(0f, BodyRenderer.Heading(lastPose, yaw) * Mathf.Rad2Deg, 0f));
         }
-
-        public FisterController() { }
     }
 }

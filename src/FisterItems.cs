@@ -97,7 +97,7 @@ namespace BeltaLin
             // With no rigidbody the item stays held and ForceDrop is not called.
             if (bodies == null || bodies.Length == 0) return; // nothing to throw, keep it
             punch.ForceDrop();
-            held.transform.position = hand + aim * 1f;
+            held.transform.position = hand + aim;
             // A thrown prop keeps the world scale it was picked up with.
             held.transform.localScale = heldWorldScale;
             // Every body gets the same push: the aim tilted up by 0.1, times 5000. With aim

@@ -44,7 +44,7 @@ namespace BeltaLin
         /// <summary>
         /// Environment layers plus layer 0.
         /// </summary>
-        internal static int GroundMask { get { return (int)LayerMaskDefaults.Get(LMD.Environment) | (1 << 0); } }
+        internal static int GroundMask { get { return LayerMaskDefaults.Get(LMD.Environment) | (1 << 0); } }
 
         internal void Reset()
         {

@@ -225,8 +225,8 @@ namespace BeltaLin
         internal static float GroundClearance(EnemyIdentifier eid)
         {
             Vector3 origin = eid.transform.position;
-            // The ratio is exactly 1, so a drone is measured from one unit below its rigidbody.
-            if (eid.drone != null) origin = eid.drone.rb.position - Vector3.up * (3.814343f / 3.814343f);
+            // A drone is measured from one unit below its rigidbody.
+            if (eid.drone != null) origin = eid.drone.rb.position - Vector3.up;
             Vector3 from = origin + Vector3.up * 0.3f;
             // The ray starts 0.3 above the origin, and the 0.3 is taken off again. The result is
             // in fister units.
@@ -280,8 +280,7 @@ namespace BeltaLin
             try
             {
                 eid.hitter = Hitter;
-                Vector3 worldCentre = CentreUnity(eid);
-                eid.DeliverDamage(eid.gameObject, Vector3.zero, worldCentre, amount, explode, 0f, null, false, false);
+                eid.DeliverDamage(eid.gameObject, Vector3.zero, CentreUnity(eid), amount, explode, 0f, null, false, false);
             }
             catch (Exception e)
             {
@@ -861,7 +860,7 @@ namespace BeltaLin
                 {
                     // dry friction (0.3 g) mixed with a flat 0.1 /s surface term;
                     // thrown enemies use their own friction factor
-                    float friction = (0.3f * Mathf.Abs(-9.82f) + 0.1f * perp) * dt;
+                    float friction = (0.3f * 9.82f + 0.1f * perp) * dt;
                     if (v.thrown) friction *= Tuning.ThrowGroundFriction.Value;
                     float keep = Mathf.Max(0, perp - friction) / perp;
                     lv.x *= keep; lv.y *= keep;
@@ -892,7 +891,7 @@ namespace BeltaLin
 
             // Hand the body back only after it has come to rest on the floor with
             // every limp and knockdown window over.
-            float simSpeed = (lv).Length();
+            float simSpeed = lv.Length();
             // The body goes back only after 0.4 s in a row of resting on the floor below 4
             // units/s, with no limp or knockdown left.
             if (!v.grabbed && v.limp <= 0f && v.hardKnockdown <= 0f && simSpeed < 4f && grounded)

@@ -113,7 +113,7 @@ namespace BeltaLin
             // tiling, offset, render queue, scale, rotation). Life, update, position and any
             // velocity, colour or scratch fields are left from the previous use, so every caller
             // must set them.
-            p.mat.mainTexture = tex != null ? tex : (Texture)Assets.White;
+            p.mat.mainTexture = tex != null ? tex : Assets.White;
             p.mat.mainTextureScale = Vector2.one;
             p.mat.mainTextureOffset = Vector2.zero;
             // Blast, Crack, ExplosionSprite, TrailSegment and CriticalIcon raise the queue, so a
@@ -531,7 +531,7 @@ namespace BeltaLin
             Burst(SparkRamp, at, Mathf.RoundToInt(3f + 9f * s), 4f + 5f * s, 0.05f, 0.25f, 1f);
             // Only near-full strength adds the smoke, placed one unit below the hit.
             if (s >= 0.95f)
-                Burst(SmokeRamp, at - Vector3.up * 1f * S, 7, 2.2f, 0.25f, 0.65f, 0.8f);
+                Burst(SmokeRamp, at - Vector3.up * S, 7, 2.2f, 0.25f, 0.65f, 0.8f);
         }
 
         internal void WallPunch(Vector3 at, float strength)
@@ -762,7 +762,7 @@ namespace BeltaLin
                 while (fireTimer >= 0.05f)
                 {
                     fireTimer -= 0.05f;
-                    FireParticle(feet + Vector3.up * 1f * S);
+                    FireParticle(feet + Vector3.up * S);
                 }
                 lastFirePos = feet;
             }

@@ -15,7 +15,7 @@ internal static class FxMeshes
     /// </summary>
     internal static Mesh Sphere28 => puff != null ? puff : puff = Sphere("puff", 5, 4);
 
-    private static Mesh ico, sphere, torus, cone, coneInner, shockRing, quad, diamond, cylinder,
+    private static Mesh ico, sphere, torus, cone, shockRing, quad, diamond, cylinder,
         flatRing, disc;
 
     private static Mesh Make(string name, List<Vector3> v, List<int> t,
@@ -256,8 +256,7 @@ internal static class FxMeshes
             var uv = new List<Vector2> { new Vector2(0, 0), new Vector2(1, 0), new Vector2(1, 1), new Vector2(0, 1) };
             // With this winding, the front face points toward -Z, facing a camera that looks along
             // +Z.
-            var m = Make("quad", v, new List<int> { 0, 2, 1, 0, 3, 2 }, null, uv);
-            return quad = m;
+            return quad = Make("quad", v, new List<int> { 0, 2, 1, 0, 3, 2 }, null, uv);
         }
     }
 
