@@ -65,8 +65,8 @@ namespace BeltaLin
         internal static void Counter(EnemyIdentifier eid, Vector3 attackForward)
         {
             if (eid == null || eid.dead) { return; }
-            Vec3 fromVictimToHim = FisterWorld.BodyCentre(eid).Sub(Units.BodyCentreFromFeet(FisterPlayer.Feet(MonoSingleton<NewMovement>.Instance)));
-            Vec3 dir = new Vec3(fromVictimToHim.x, fromVictimToHim.y, 0f).Normalized();
+            Vec3 away = FisterWorld.BodyCentre(eid).Sub(Units.BodyCentreFromFeet(FisterPlayer.Feet(MonoSingleton<NewMovement>.Instance)));
+            Vec3 dir = new Vec3(away.x, away.y, 0f).Normalized();
             // A result shorter than 0.5 is treated as no usable direction, for when the two bodies
             // coincide. The reversed attack direction is used instead.
             if (dir.Length() < 0.5f) { dir = Units.DirToSim(-attackForward); }

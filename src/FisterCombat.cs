@@ -101,7 +101,7 @@ namespace BeltaLin
             // handler throws.
             EventObserved?.Invoke(e);
             var fx = Fx.Instance;
-            Vector3 sp = Units.PosToUnity(e.position);
+            Vector3 spot = Units.PosToUnity(e.position);
             Vector3 feet = FisterPlayer.Feet(nm);
             switch (e.type)
             {
@@ -123,7 +123,7 @@ namespace BeltaLin
                     break;
                 case EventType.DiveImpact:
                 case EventType.DiveObstacle:
-                    ResolveDive(nm, e, sp);
+                    ResolveDive(nm, e, spot);
                     break;
                 case EventType.AirKickStart:
                     // null for plain kicks (authored contact got them instead)
@@ -134,7 +134,7 @@ namespace BeltaLin
                     // a kick that spends its time in flight shouldn't shake like one
                     // that ends on the contact frame
                     float shakeScale = FMath.Clamp(lastAirKickScale, 0.5f, 1.5f);
-                    fx?.AirKickWhiff(sp, shakeScale);
+                    fx?.AirKickWhiff(spot, shakeScale);
                     FisterController.Instance.anim.TriggerImpactFrame(0.04f + 0.025f * shakeScale);
                     Shake(0.25f * shakeScale);
                     break;
@@ -146,8 +146,8 @@ namespace BeltaLin
                     sim.ScaleLaunch(Tuning.RailingBounce.Value);
                     // 1.1f/88: 88 m/s hook speed counts as one unit of reverse
                     float size = e.flag ? 2.35f : FMath.Clamp(e.value / 1.1f / 88f, 1f, 2.25f);
-                    fx?.RailingBounce(sp, size);
-                    FisterAudio.Play("crack", sp, 1f, 0.9f);
+                    fx?.RailingBounce(spot, size);
+                    FisterAudio.Play("crack", spot, 1f, 0.9f);
                     Shake(0.2f * size);
                     // The flagged bounce always uses the largest effect size and then kills or
                     // ragdolls the player.
@@ -200,14 +200,14 @@ namespace BeltaLin
                     ResolveThrow(nm, e);
                     break;
                 case EventType.PiledriverImpact:
-                    ResolvePiledriver(nm, e, sp);
+                    ResolvePiledriver(nm, e, spot);
                     break;
                 case EventType.OverchargeExplode:
                     ResolveOverchargeExplode(nm, e);
                     break;
                 case EventType.RagdollImpact:
-                    fx?.Impact(sp, Mathf.Min(1f, e.value / 15f));
-                    FisterAudio.Play("crack", sp, Mathf.Min(1f, 0.3f + e.value / 20f), 1f);
+                    fx?.Impact(spot, Mathf.Min(1f, e.value / 15f));
+                    FisterAudio.Play("crack", spot, Mathf.Min(1f, 0.3f + e.value / 20f), 1f);
                     // While the late parry window is open, impact damage is held back instead of
                     // dealt, so a late wall parry can still cancel it.
                     if (sim.parryLateWindow > 0f)

@@ -141,9 +141,9 @@ namespace BeltaLin
         {
             try
             {
-                var o = Traverse.Create(cfg).Property("OrphanedEntries").GetValue<Dictionary<ConfigDefinition, string>>();
-                if (o == null) return;
-                foreach (var k in new List<ConfigDefinition>(o.Keys)) if (which(k)) o.Remove(k);
+                var orphans = Traverse.Create(cfg).Property("OrphanedEntries").GetValue<Dictionary<ConfigDefinition, string>>();
+                if (orphans == null) return;
+                foreach (var k in new List<ConfigDefinition>(orphans.Keys)) if (which(k)) orphans.Remove(k);
                 cfg.Save();
             }
             catch (Exception e) { FisterPlugin.Log.LogWarning("settings cleanup: " + e.Message); }

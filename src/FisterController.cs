@@ -135,11 +135,11 @@ namespace BeltaLin
             var options = MonoSingleton<OptionsManager>.Instance;
             // A paused or frozen game reads as all buttons released and zero movement. Held
             // buttons then show a release, not a stuck press.
-            FisterInput.State english = options != null && (options.paused || options.frozen)
+            FisterInput.State state = options != null && (options.paused || options.frozen)
                 ? default : FisterInput.Read();
-            bool grabNow = english.grab;
+            bool grabNow = state.grab;
             // a fresh grab press without the fist first tries the item in view
-            if (grabNow && !grabWasDown && !english.fist && cc != null)
+            if (grabNow && !grabWasDown && !state.fist && cc != null)
             {
                 var origin = nm.transform.position + nm.transform.up * 1.4f;
                 var dir = Quaternion.Euler(-cc.rotationX, cc.rotationY, 0f) * Vector3.forward;
@@ -149,11 +149,11 @@ namespace BeltaLin
             // a press used on an item must not also read as a grab
             if (itemPress)
             {
-                if (grabNow) english.grab = false;
+                if (grabNow) state.grab = false;
                 else itemPress = false;
             }
-            player.buttons.Update(english.fist, english.parry, english.grab, Time.timeAsDouble);
-            player.move = english.move;
+            player.buttons.Update(state.fist, state.parry, state.grab, Time.timeAsDouble);
+            player.move = state.move;
             if (cc != null)
             {
                 player.yaw = Units.SimYaw(cc.rotationY);

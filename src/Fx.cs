@@ -466,7 +466,7 @@ namespace BeltaLin
             // Intensity is clamped to 0.2–9. Life is 0.55 s at intensity 1 and 1.65 s at intensity
             // 9.
             float i = Mathf.Clamp(intensity, 0.2f, 9f);
-            var p = Get(false, FxMeshes.Sphere28);
+            var p = Get(false, FxMeshes.Puff);
             float ang = UnityEngine.Random.value * Mathf.PI * 2f;
             float sp = 0.35f + UnityEngine.Random.value * .9f * i;
             p.go.transform.position = at + new Vector3((UnityEngine.Random.value - .5f) * .36f, .06f + UnityEngine.Random.value * .16f,
@@ -732,9 +732,9 @@ namespace BeltaLin
             {
                 // Charge time 1 maps to 0 and 10 maps to 1. Ready charge gives intensity
                 // 6.25–8.25; otherwise intensity runs from 0.38 up to 1.37.
-                float priority = Mathf.Clamp01((sim.ChargeTime() - 1f) / 9f);
-                float intensity = railReady ? 5f * Mathf.Max(1.25f, 1f + 0.65f * priority)
-                                            : Mathf.Max(0.38f, 0.32f + 1.05f * priority);
+                float progress = Mathf.Clamp01((sim.ChargeTime() - 1f) / 9f);
+                float intensity = railReady ? 5f * Mathf.Max(1.25f, 1f + 0.65f * progress)
+                                            : Mathf.Max(0.38f, 0.32f + 1.05f * progress);
                 puffTimer -= dt;
                 if (puffTimer <= 0f)
                 {
@@ -864,11 +864,11 @@ namespace BeltaLin
                 // The rail line is flattened to horizontal and renormalised.
                 var flat = view * Vector3.forward; fwd = new Vector3(flat.x, 0f, flat.z).normalized;
                 from = feet + Vector3.up * 1.75f * S;
-                float priority = Mathf.Clamp01((sim.ChargeTime() - 1f) / 9f);
+                float progress = Mathf.Clamp01((sim.ChargeTime() - 1f) / 9f);
                 // Smoothstep of charge progress. Before ready, alpha runs from 0.62 to 0.94; at
                 // charge time 10 it is 1.
-                priority = priority * priority * (3f - 2f * priority);
-                color = Hex(11075389, sim.ChargeTime() >= 10f ? 1f : 0.62f + 0.32f * priority);
+                progress = progress * progress * (3f - 2f * progress);
+                color = Hex(11075389, sim.ChargeTime() >= 10f ? 1f : 0.62f + 0.32f * progress);
                 length = 240f * S * Tuning.Railing.Value;
             }
 
@@ -984,7 +984,7 @@ namespace BeltaLin
             SpeedLinesTexture();
             DashTexture();
             // Reading each mesh property builds it now; the array itself is discarded.
-            _ = new Mesh[] { FxMeshes.Sphere28, FxMeshes.Ico, FxMeshes.SphereMesh, FxMeshes.Diamond, FxMeshes.Torus,
+            _ = new Mesh[] { FxMeshes.Puff, FxMeshes.Ico, FxMeshes.SphereMesh, FxMeshes.Diamond, FxMeshes.Torus,
                              FxMeshes.Cone, FxMeshes.ShockRing, FxMeshes.FlatRing, FxMeshes.Disc, FxMeshes.Quad,
                              FxMeshes.Cylinder };
         }
@@ -998,7 +998,7 @@ namespace BeltaLin
             if (speedLines != null) return speedLines;
             const int r = 512;
             var t = speedLines = new Texture2D(r, r, TextureFormat.RGBA32, false) { wrapMode = TextureWrapMode.Clamp };
-            const float tilePitch = 11f, lineStart = 5.4f, lineEnd = 5.9f;
+            const float spokePeriod = 11f, lineStart = 5.4f, lineEnd = 5.9f;
             var px = new Color[r * r];
             for (int y = 0; y < r; y++)
                 for (int x = 0; x < r; x++)
@@ -1006,15 +1006,15 @@ namespace BeltaLin
                     float xx = (x + .5f) / r * 2f - 1f, yy = (y + .5f) / r * 2f - 1f;
                     // This works out to the distance from the centre, since 1.414 undoes the
                     // division by √2. Edge midpoints sit near 1 and corners near 1.414.
-                    float wrap = Mathf.Sqrt(xx * xx + yy * yy) / Mathf.Sqrt(2f) * 1.414f;
-                    float angle = Mathf.Repeat(Mathf.Atan2(yy, xx) * Mathf.Rad2Deg, tilePitch);
+                    float radius = Mathf.Sqrt(xx * xx + yy * yy) / Mathf.Sqrt(2f) * 1.414f;
+                    float angle = Mathf.Repeat(Mathf.Atan2(yy, xx) * Mathf.Rad2Deg, spokePeriod);
                     // Within every 11-degree period, only the 0.5-degree band from 5.4 to 5.9 is
                     // lit.
                     float line = angle >= lineStart && angle <= lineEnd ? .55f : 0f;
                     // Clear inside radius 0.52, ramping to 0.9 at 0.88, so the strongest spoke
                     // alpha is 0.495.
-                    float prim = wrap <= .52f ? 0f : Mathf.Clamp01((wrap - .52f) / .36f) * .9f;
-                    px[y * r + x] = new Color(1, 1, 1, line * prim);
+                    float fade = radius <= .52f ? 0f : Mathf.Clamp01((radius - .52f) / .36f) * .9f;
+                    px[y * r + x] = new Color(1, 1, 1, line * fade);
                 }
             t.SetPixels(px); t.Apply();
             DontDestroyOnLoad(t);

@@ -13,7 +13,7 @@ internal static class FxMeshes
     /// Five by four segments gives 30 vertices and 40 triangles. Like every getter here, it builds
     /// once and then returns the cached mesh.
     /// </summary>
-    internal static Mesh Sphere28 => puff != null ? puff : puff = Sphere("puff", 5, 4);
+    internal static Mesh Puff => puff != null ? puff : puff = Sphere("puff", 5, 4);
 
     private static Mesh ico, sphere, torus, cone, shockRing, quad, diamond, cylinder,
         flatRing, disc;
@@ -42,7 +42,7 @@ internal static class FxMeshes
             // This is the golden ratio, about 1.618. The twelve corners of an icosahedron are the
             // cyclic permutations of (±1, ±t, 0).
             float t = (1f + Mathf.Sqrt(5f)) / 2f;
-            var b = new[]
+            var corners = new[]
             {
                 new Vector3(-1, t, 0), new Vector3(1, t, 0), new Vector3(-1, -t, 0),
                 new Vector3(1, -t, 0), new Vector3(0, -1, t), new Vector3(0, 1, t),
@@ -55,17 +55,17 @@ internal static class FxMeshes
                 3,9,4, 3,4,2, 3,2,6, 3,6,8, 3,8,9, 4,9,5, 2,4,11, 6,2,10, 8,6,7, 9,8,1
             };
             var v = new List<Vector3>();
-            var t2 = new List<int>();
+            var tris = new List<int>();
             // Each of the 20 faces gets its own three vertices, 60 in all, so no vertex is shared
             // between faces. The index list is simply 0 to 59.
             for (int i = 0; i < idx.Length; i++)
             {
                 // Normalizing pushes each corner onto the unit sphere. The raw corners sit at
                 // length sqrt(1 + t²), about 1.902.
-                v.Add(b[idx[i]].normalized);
-                t2.Add(i);
+                v.Add(corners[idx[i]].normalized);
+                tris.Add(i);
             }
-            return ico = Make("ico", v, t2);
+            return ico = Make("ico", v, tris);
         }
     }
 

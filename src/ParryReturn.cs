@@ -136,10 +136,10 @@ namespace BeltaLin
                 if (!Alive(target))
                 {
                     // The target died mid-flight: aim at the nearest enemy ahead, or fly on.
-                    var nextT = Ahead(p.transform.position, p.transform.forward);
+                    var next = Ahead(p.transform.position, p.transform.forward);
                     (retargeted ?? (retargeted = new List<KeyValuePair<Projectile, EnemyIdentifier>>()))
-                        .Add(new KeyValuePair<Projectile, EnemyIdentifier>(p, nextT));
-                    Observed?.Invoke(p, nextT, nextT != null ? "retarget: nearest ahead" : "retarget: straight on");
+                        .Add(new KeyValuePair<Projectile, EnemyIdentifier>(p, next));
+                    Observed?.Invoke(p, next, next != null ? "retarget: nearest ahead" : "retarget: straight on");
                     continue;
                 }
                 Vector3 to = FisterWorld.CentreUnity(target) - p.transform.position;
