@@ -29,10 +29,10 @@ namespace BeltaLin
         GameObject root;
 
         // ---------- palette & colour ramps ----------
-        internal static readonly Color[] FireRamp = Ramp(16774064, 16763194, 16742938, 14827791, 7164232);
-        internal static readonly Color[] SparkRamp = Ramp(16777215, 16773754, 16766254, 16753951);
-        internal static readonly Color[] SmokeRamp = Ramp(9071198, 7034704, 5722189, 4867652);
-        internal static readonly Color[] SteamRamp = Ramp(16777215, 15659507, 13883612, 11778752);
+        internal static readonly Color[] FireRamp = Ramp(0xFFF3B0, 0xFFC93A, 0xFF7A1A, 0xE2410F, 0x6D5148);
+        internal static readonly Color[] SparkRamp = Ramp(0xFFFFFF, 0xFFF27A, 0xFFD52E, 0xFFA51F);
+        internal static readonly Color[] SmokeRamp = Ramp(0x8A6A5E, 0x6B5750, 0x57504D, 0x4A4644);
+        internal static readonly Color[] SteamRamp = Ramp(0xFFFFFF, 0xEEF1F3, 0xD3D8DC, 0xB3BAC0);
         static Color[] Ramp(params int[] stops)
         {
             var r = new Color[stops.Length];
@@ -508,7 +508,7 @@ namespace BeltaLin
                 p.b0 = len;
                 // Lerped in milliseconds: from 45 ms at feel 0 to 170 ms at full feel.
                 p.life = Mathf.Lerp(45f, 170f, feel) / 1000f;
-                p.color = layer == 0 ? Color.Lerp(Hex(15134452), Hex(8378111), feel) : Hex(15661823);
+                p.color = layer == 0 ? Color.Lerp(Hex(0xE6EEF4), Hex(0x7FD6FF), feel) : Hex(0xEEFAFF);
                 p.color.a = layer == 0 ? 0.75f : 1f;
                 p.mat.renderQueue = 3000 + layer;
                 p.update = (q, dt) =>
@@ -527,7 +527,7 @@ namespace BeltaLin
         {
             // Durations here are written in milliseconds and divided by 1000.
             Pulse(at, Color.white, 0.12f, 0.45f + 0.9f * s, 0.85f, (80f + 60f * s) / 1000f);
-            Blast(at, dir, 0.7f + 2.3f * s, 0.1f + 0.32f * s, (100f + 70f * s) / 1000f, 14674175, 16777215);
+            Blast(at, dir, 0.7f + 2.3f * s, 0.1f + 0.32f * s, (100f + 70f * s) / 1000f, 0xDFE8FF, 0xFFFFFF);
             Burst(SparkRamp, at, Mathf.RoundToInt(3f + 9f * s), 4f + 5f * s, 0.05f, 0.25f, 1f);
             // Only near-full strength adds the smoke, placed one unit below the hit.
             if (s >= 0.95f)
@@ -536,7 +536,7 @@ namespace BeltaLin
 
         internal void WallPunch(Vector3 at, float strength)
         {
-            SpawnImpact(at, Mathf.Clamp01(strength), Hex(8947848));
+            SpawnImpact(at, Mathf.Clamp01(strength), Hex(0x888888));
             FisterCombat.Shake(0.1f + 0.15f * strength);
         }
 
@@ -549,7 +549,7 @@ namespace BeltaLin
         internal void DiveLand(Vector3 at, float charge)
         {
             Shockwave(at, 5f + 7f * Mathf.Clamp(charge, 0f, 1.35f));
-            SpawnImpact(at, 0.8f + 0.2f * charge, Hex(8947848));
+            SpawnImpact(at, 0.8f + 0.2f * charge, Hex(0x888888));
         }
 
         internal void AirKickWhiff(Vector3 at, float st)
@@ -559,22 +559,22 @@ namespace BeltaLin
             // A kick direction that points mostly upward is snapped to straight up, and the smoke
             // then gets extra lift.
             if (upward) facing = Vector3.up;
-            SpawnImpact(at, Mathf.Clamp(st, 0.65f, 1f), Hex(8947848));
-            Ring(at, facing, Hex(14207920), 0.3f, 1.2f + 1.1f * st, 0.3f, 0.85f);
+            SpawnImpact(at, Mathf.Clamp(st, 0.65f, 1f), Hex(0x888888));
+            Ring(at, facing, Hex(0xD8CBB0), 0.3f, 1.2f + 1.1f * st, 0.3f, 0.85f);
             Burst(SmokeRamp, at, 7, 2.5f, 0.25f, 0.7f, upward ? 1.2f : 0.4f);
             Burst(SparkRamp, at, 6, 5f, 0.05f, 0.3f, 1f);
-            Flash(Hex(16765802), 0.14f + 0.16f * Mathf.Clamp01(st));
+            Flash(Hex(0xFFD36A), 0.14f + 0.16f * Mathf.Clamp01(st));
             CriticalIcon();
         }
 
         internal void AirKickHit(Vector3 at, float st)
         {
             var facing = AirKickDir();
-            Ring(at, facing, Hex(15661823), 0.3f, 1.6f + 1.2f * st, 0.24f, 1f);
-            Ring(at, facing, Hex(8378111), 0.2f, 1f + 0.8f * st, 0.32f, 0.7f);
+            Ring(at, facing, Hex(0xEEFAFF), 0.3f, 1.6f + 1.2f * st, 0.24f, 1f);
+            Ring(at, facing, Hex(0x7FD6FF), 0.2f, 1f + 0.8f * st, 0.32f, 0.7f);
             Burst(SparkRamp, at, Mathf.RoundToInt(12f * st), 6f + 3f * st, 0.06f, 0.35f, 1f);
-            SpawnImpact(at, 0.8f + 0.3f * st, Hex(8378111), true);
-            Flash(Hex(16765802), 0.14f + 0.16f * Mathf.Clamp01(st));
+            SpawnImpact(at, 0.8f + 0.3f * st, Hex(0x7FD6FF), true);
+            Flash(Hex(0xFFD36A), 0.14f + 0.16f * Mathf.Clamp01(st));
             CriticalIcon();
         }
 
@@ -591,21 +591,21 @@ namespace BeltaLin
             // and the flash appears only from 2.
             st = Mathf.Clamp(st, 1f, 2.35f);
             Shockwave(at, 6f + 4f * st);
-            SpawnImpact(at, Mathf.Clamp(0.85f * st, 1f, 1.8f), Hex(16730655));
-            if (st >= 2f) Flash(Hex(16730655), 0.32f);
+            SpawnImpact(at, Mathf.Clamp(0.85f * st, 1f, 1.8f), Hex(0xFF4A1F));
+            if (st >= 2f) Flash(Hex(0xFF4A1F), 0.32f);
         }
 
         internal void RailingHit(Vector3 at, float st)
         {
             var facing = RailingDir();
-            Ring(at, facing, Hex(16773824), 0.3f, 2.2f, 0.22f, 1f);
-            SpawnImpact(at, 1f, Hex(16738847), true);
+            Ring(at, facing, Hex(0xFFF2C0), 0.3f, 2.2f, 0.22f, 1f);
+            SpawnImpact(at, 1f, Hex(0xFF6A1F), true);
             Burst(FireRamp, at, 10, 7f, 0.12f, 0.5f, 1f);
             Burst(SparkRamp, at, 12, 8f, 0.06f, 0.35f, 0f);
             st = Mathf.Clamp(st, 1f, 2.35f);
             Shockwave(at, 6f + 4f * st);
             FisterCombat.Shake(Mathf.Min(1.2f, 0.35f + 0.22f * st));
-            Flash(Hex(st >= 2f ? 16730655 : 16757575), st >= 2f ? 0.32f : 0.268f);
+            Flash(Hex(st >= 2f ? 0xFF4A1F : 0xFFB347), st >= 2f ? 0.32f : 0.268f);
             CriticalIcon();
         }
 
@@ -620,12 +620,12 @@ namespace BeltaLin
         {
             Shockwave(at, 12f, RailingDir());
             FisterCombat.Shake(0.24f);
-            Flash(Hex(14678271), 0.16f);
+            Flash(Hex(0xDFF8FF), 0.16f);
         }
 
         internal void Parry(Vector3 at)
         {
-            Flash(Hex(10475519), 0.3f);
+            Flash(Hex(0x9FD7FF), 0.3f);
             FisterCombat.Shake(0.12f);
         }
 
@@ -633,7 +633,7 @@ namespace BeltaLin
         {
             // Triggers only for scale above 0.2.
             if (scale * 15f > 3f)
-                SpawnImpact(at, Mathf.Clamp01(scale), Hex(8947848));
+                SpawnImpact(at, Mathf.Clamp01(scale), Hex(0x888888));
         }
 
         internal void Explode(Vector3 at)
@@ -701,7 +701,7 @@ namespace BeltaLin
             if (kicking && !wasKicking)
             {
                 var d = -AirKickDir();
-                Blast(root + d * 0.4f * S, d, 2.2f, 0.7f, 0.18f, 14677247, 15661823);
+                Blast(root + d * 0.4f * S, d, 2.2f, 0.7f, 0.18f, 0xDFF4FF, 0xEEFAFF);
                 Burst(SteamRamp, root + d * 0.4f * S, 7, 3f, 0.1f, 0.35f, 0.3f);
             }
             wasKicking = kicking;
@@ -710,15 +710,15 @@ namespace BeltaLin
             if (railing && !wasRailing)
             {
                 var rd = RailingDir();
-                Blast(root + rd * 0.6f * S, rd, 3.4f, 1.1f, 0.21f, 14678271, 16777215);
-                Ring(feet, Vector3.up, Hex(14207920), 0.5f, 2.4f, 0.3f, 0.85f);
+                Blast(root + rd * 0.6f * S, rd, 3.4f, 1.1f, 0.21f, 0xDFF8FF, 0xFFFFFF);
+                Ring(feet, Vector3.up, Hex(0xD8CBB0), 0.5f, 2.4f, 0.3f, 0.85f);
                 Burst(SmokeRamp, feet, 10, 4f, 0.3f, 0.8f, 1f);
             }
             wasRailing = railing;
             bool railReady = sim.IsOverchargeDashCharging() && sim.ChargeTime() >= 10f;
             if (railReady && !wasRailReady)
             {
-                Ring(feet, Vector3.up, Hex(16773824), 0.5f, 2.4f, 0.26f, 1f);
+                Ring(feet, Vector3.up, Hex(0xFFF2C0), 0.5f, 2.4f, 0.26f, 1f);
                 Burst(SparkRamp, feet, 12, 5f, 0.06f, 0.4f, 2f);
             }
             wasRailReady = railReady;
@@ -856,7 +856,7 @@ namespace BeltaLin
             if (airLine)
             {
                 fwd = view * Vector3.forward; from = feet + Vector3.up * 1.9f * S;
-                color = Hex(sim.AirKickLockProgress() >= 1f ? 16724812 : 11075389, 0.96f);
+                color = Hex(sim.AirKickLockProgress() >= 1f ? 0xFF334C : 0xA8FF3D, 0.96f);
                 length = 226.64757f * Tuning.AirKick.Value;
             }
             else
@@ -868,7 +868,7 @@ namespace BeltaLin
                 // Smoothstep of charge progress. Before ready, alpha runs from 0.62 to 0.94; at
                 // charge time 10 it is 1.
                 progress = progress * progress * (3f - 2f * progress);
-                color = Hex(11075389, sim.ChargeTime() >= 10f ? 1f : 0.62f + 0.32f * progress);
+                color = Hex(0xA8FF3D, sim.ChargeTime() >= 10f ? 1f : 0.62f + 0.32f * progress);
                 length = 240f * S * Tuning.Railing.Value;
             }
 
@@ -938,7 +938,7 @@ namespace BeltaLin
                 aimLine.textureMode = LineTextureMode.Stretch;
                 aimLine.shadowCastingMode = ShadowCastingMode.Off;
                 aimRing = MarkerPiece("FisterAimRing", FxMeshes.FlatRing, Color.white);
-                aimDot = MarkerPiece("FisterAimDot", FxMeshes.Disc, Hex(16056278, 0.95f));
+                aimDot = MarkerPiece("FisterAimDot", FxMeshes.Disc, Hex(0xF4FFD6, 0.95f));
             }
             aimLine.gameObject.SetActive(true);
         }
@@ -969,7 +969,7 @@ namespace BeltaLin
         // ---------------------------------------------------------------- UI
 
         float flash;
-        Color flashColor = Hex(16757611);
+        Color flashColor = Hex(0xFFB36B);
         static Texture2D speedLines;
 
         /// <summary>
