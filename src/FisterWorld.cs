@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using BeltaLin.Core;
 using UnityEngine;
 
 namespace BeltaLin
@@ -17,7 +18,7 @@ namespace BeltaLin
             internal Enemy enemy;
             internal Drone drone;
             internal Rigidbody rb;
-            internal BeltaLin.Core.Vec3 vel = new BeltaLin.Core.Vec3();
+            internal Vec3 vel = new Vec3();
             internal Vector3 lastSet;
             internal bool hasLastSet;
             internal float limp;              // seconds left limp
@@ -103,7 +104,7 @@ namespace BeltaLin
         }
 
         // World-space centre in FISTER units (what every ray and bounds check uses)
-        internal static BeltaLin.Core.Vec3 BodyCentre(EnemyIdentifier eid)
+        internal static Vec3 BodyCentre(EnemyIdentifier eid)
         {
             return Units.PosToSim(CentreUnity(eid));
         }
@@ -114,7 +115,7 @@ namespace BeltaLin
         private static readonly Dictionary<EnemyIdentifier, Collider[]> colliderCache =
             new Dictionary<EnemyIdentifier, Collider[]>();
 
-        internal static BeltaLin.Core.Vec3 NearestBodyPoint(EnemyIdentifier eid, BeltaLin.Core.Vec3 fromSim)
+        internal static Vec3 NearestBodyPoint(EnemyIdentifier eid, Vec3 fromSim)
         {
             Vector3 from = Units.PosToUnity(fromSim);
             // The centre is the fallback, so an enemy with no usable collider still gives a point.
@@ -175,10 +176,10 @@ namespace BeltaLin
         }
 
         // enemies inside a sphere AROUND A FISTER POINT, with a margin for body size
-        internal static List<EnemyIdentifier> Targets(BeltaLin.Core.Vec3 centreSim, float radiusFister)
+        internal static List<EnemyIdentifier> Targets(Vec3 centreSim, float radiusFister)
         { return Targets(centreSim, radiusFister, new List<EnemyIdentifier>()); }
 
-        internal static List<EnemyIdentifier> Targets(BeltaLin.Core.Vec3 centreSim, float radiusFister, List<EnemyIdentifier> outList)
+        internal static List<EnemyIdentifier> Targets(Vec3 centreSim, float radiusFister, List<EnemyIdentifier> outList)
         {
             outList.Clear();
             EnemyTracker tracker = MonoSingleton<EnemyTracker>.Instance;
@@ -203,7 +204,7 @@ namespace BeltaLin
         }
 
         // raycasts take and return FISTER-unit coordinates
-        internal static bool ClearLine(BeltaLin.Core.Vec3 from, BeltaLin.Core.Vec3 to, EnemyIdentifier target)
+        internal static bool ClearLine(Vec3 from, Vec3 to, EnemyIdentifier target)
         {
             Vector3 a = Units.PosToUnity(from), b = Units.PosToUnity(to);
             foreach (RaycastHit h in Physics.RaycastAll(a, b - a, (b - a).magnitude, LayerMaskDefaults.Get(LMD.Environment), QueryTriggerInteraction.Ignore))
@@ -215,7 +216,7 @@ namespace BeltaLin
             return true;
         }
 
-        internal static bool ClearLine(BeltaLin.Core.Vec3 from, BeltaLin.Core.Vec3 to)
+        internal static bool ClearLine(Vec3 from, Vec3 to)
         {
             // a is the end point and b the start, so the linecast runs from 'from' to 'to'.
             Vector3 a = Units.PosToUnity(to), b = Units.PosToUnity(from);
@@ -392,7 +393,7 @@ namespace BeltaLin
         }
 
         // velSim is FISTER units/second away from the fister
-        internal static void Launch(EnemyIdentifier eid, BeltaLin.Core.Vec3 velSim, float hardKnockdown,
+        internal static void Launch(EnemyIdentifier eid, Vec3 velSim, float hardKnockdown,
             float limpSeconds, bool roomScaled = true, bool thrown = false)
         {
             if (eid == null) return;
@@ -427,8 +428,8 @@ namespace BeltaLin
             LaunchObserved?.Invoke(eid, velSim);
         }
 
-        private static Action<EnemyIdentifier, BeltaLin.Core.Vec3> LaunchObserved;
-        internal static void ObserveLaunches(Action<EnemyIdentifier, BeltaLin.Core.Vec3> a)
+        private static Action<EnemyIdentifier, Vec3> LaunchObserved;
+        internal static void ObserveLaunches(Action<EnemyIdentifier, Vec3> a)
         { LaunchObserved += a; }
         private static Action<EnemyIdentifier, float, string> ImpactObserved;
         private static Action<EnemyIdentifier, string> LimpObserved;
@@ -439,7 +440,7 @@ namespace BeltaLin
 
         // A push adds to a carried body's velocity; an upward push launches a
         // launchable enemy; anything else gets the game's own knockback.
-        internal static void Push(EnemyIdentifier eid, BeltaLin.Core.Vec3 velSim)
+        internal static void Push(EnemyIdentifier eid, Vec3 velSim)
         {
             // A body that is already carried just gains the velocity, with no new launch.
             if (Victims.TryGetValue(eid, out Victim v))
@@ -458,16 +459,16 @@ namespace BeltaLin
 
         // A light hit: interrupt the enemy's action and shove it, with the upward
         // part capped so it never launches.
-        internal static void Stagger(EnemyIdentifier eid, float strength, BeltaLin.Core.Vec3 velSim)
+        internal static void Stagger(EnemyIdentifier eid, float strength, Vec3 velSim)
         {
             Interrupt(eid);
             float scale = Tuning.JabShove.Value;
             // Push launches only when z > 1, so capping z at 1 keeps a stagger from ever
             // launching.
-            Push(eid, new BeltaLin.Core.Vec3(velSim.x * scale, velSim.y * scale, Mathf.Min(velSim.z, 1f)));
+            Push(eid, new Vec3(velSim.x * scale, velSim.y * scale, Mathf.Min(velSim.z, 1f)));
         }
 
-        internal static void KillAndLaunch(EnemyIdentifier eid, BeltaLin.Core.Vec3 velSim)
+        internal static void KillAndLaunch(EnemyIdentifier eid, Vec3 velSim)
         {
             velSim = velSim.Mul(Tuning.EnemyLaunch.Value);
             // The position is read before the kill because Kill may remove the enemy.
@@ -485,7 +486,7 @@ namespace BeltaLin
             Fx.Instance?.Kill(here);
         }
 
-        internal static void LaunchCorpse(EnemyIdentifier eid, BeltaLin.Core.Vec3 velSim)
+        internal static void LaunchCorpse(EnemyIdentifier eid, Vec3 velSim)
         {
             // The velocity is turned into a Unity-unit vector once, here, and then written
             // unchanged on each corpse tick.
@@ -495,7 +496,7 @@ namespace BeltaLin
         // A body that cannot be launched stands and takes the hit: capped impact
         // damage with sound and effect, a flinch on hard hits, and the game's own
         // knockback.
-        internal static void StandInImpact(EnemyIdentifier eid, BeltaLin.Core.Vec3 velSim)
+        internal static void StandInImpact(EnemyIdentifier eid, Vec3 velSim)
         {
             float speed = velSim.Length();
             Vector3 here = CentreUnity(eid);
@@ -525,7 +526,7 @@ namespace BeltaLin
             {
                 // The knockback is horizontal only, and its size is capped at a speed of 24.
                 float push = Mathf.Min(speed * 0.25f, 6f);
-                BeltaLin.Core.Vec3 dir = new BeltaLin.Core.Vec3(velSim.x, velSim.y, 0).Normalized();
+                Vec3 dir = new Vec3(velSim.x, velSim.y, 0).Normalized();
                 try { e.KnockBack(Units.DirToUnity(dir) * (push * Units.S * 10f)); }
                 catch (Exception) { }
             }
@@ -565,12 +566,12 @@ namespace BeltaLin
 
         // Keep an enemy actively present: push it toward a world position with the carry motion.
         // goalSim is the FISTER-unit world point the victim should be pulled toward.
-        internal static void Hold(EnemyIdentifier eid, BeltaLin.Core.Vec3 goalSim, BeltaLin.Core.Vec3 carrierVel)
+        internal static void Hold(EnemyIdentifier eid, Vec3 goalSim, Vec3 carrierVel)
         {
             if (!Victims.TryGetValue(eid, out Victim v)) return;
             // The gain is 12 per second toward the goal, plus the carrier's velocity. A body 2
             // units away gets 24 plus the carrier's speed, capped at 80 fister/s.
-            BeltaLin.Core.Vec3 toGoal = goalSim.Sub(BodyCentre(eid)).Mul(12f).Add(carrierVel);
+            Vec3 toGoal = goalSim.Sub(BodyCentre(eid)).Mul(12f).Add(carrierVel);
             float speed = toGoal.Length();
             v.vel = speed > 80f ? toGoal.Mul(80f / speed) : toGoal;
             v.limp = Mathf.Max(v.limp, 0.5f);
@@ -771,7 +772,7 @@ namespace BeltaLin
             v.rb.isKinematic = false;
             v.rb.useGravity = false;
 
-            BeltaLin.Core.Vec3 lv = v.vel;
+            Vec3 lv = v.vel;
             float speed = lv.Length();
 
             // Bowling: a fast loose body hits the nearest enemy it sweeps through or
@@ -779,7 +780,7 @@ namespace BeltaLin
             // enemy never bowls.
             if (speed >= 8f && v.bowlCooldown <= 0f && !v.grabbed)
             {
-                BeltaLin.Core.Vec3 at = BodyCentre(v.eid);
+                Vec3 at = BodyCentre(v.eid);
                 EnemyIdentifier swept = null;
                 Vector3 travel = Units.DirToUnity(v.vel) * Units.S;
                 float nearest = float.MaxValue;
@@ -805,9 +806,9 @@ namespace BeltaLin
                     // Example: speed 13 deals 40 + 4 * 5 = 60 damage before DamageScale, and
                     // launches at 10.4 horizontally and 3.12 up before EnemyLaunch.
                     float chain = Mathf.Min(0.8f * speed, 30f);
-                    BeltaLin.Core.Vec3 dir = v.vel.Normalized();
+                    Vec3 dir = v.vel.Normalized();
                     Damage(target, 40f + 4f * (speed - 8f));
-                    Launch(target, new BeltaLin.Core.Vec3(dir.x * chain, dir.y * chain, chain * 0.3f), hardKnockdown: 0,
+                    Launch(target, new Vec3(dir.x * chain, dir.y * chain, chain * 0.3f), hardKnockdown: 0,
                         limpSeconds: 0, roomScaled: true);
                     BowlObserved?.Invoke(v.eid, target, speed);
                     if (FisterMode.Active && FisterController.Instance != null) FisterController.Instance.player.sim.GrantInstantPunchCharge();
@@ -827,8 +828,8 @@ namespace BeltaLin
                 if (extra > 0.5f)
                 {
                     // Multiplying by 1 / S turns the Unity velocity back into fister units.
-                    BeltaLin.Core.Vec3 intended = Units.DirToSim(after).Mul(1f / Units.S);
-                    BeltaLin.Core.Vec3 kept = Units.DirToSim(v.lastSet - after).Mul(1f / Units.S);
+                    Vec3 intended = Units.DirToSim(after).Mul(1f / Units.S);
+                    Vec3 kept = Units.DirToSim(v.lastSet - after).Mul(1f / Units.S);
                     // The carry takes the velocity physics left it with, minus a tenth of what was
                     // lost, so a body bounces off a wall instead of pushing into it.
                     v.vel = intended.Sub(kept.Mul(0.1f));
